@@ -1,0 +1,23 @@
+/*
+ * Starts an H5 game: it marks the shared browser helper as remote and then starts it at the given
+ * URI.
+ */
+using DaltaNia.Util;
+using System;
+
+namespace DaltaNia
+{
+    /// <summary>
+    /// H5GameManager sınıfı, WebView üzerinden yayınlanan H5 oyun yönetimini gerçekleştirir. 
+    /// </summary>
+    public sealed class H5GameManager
+    {
+        public static event EventHandler<int> NavigationCompletedEvent;
+
+        public static void Start(string uri)
+        {
+            UWPApplicationHelper.Browser.IsRemote = true;
+            UWPApplicationHelper.Browser.Start(uri);
+        }
+    }
+}

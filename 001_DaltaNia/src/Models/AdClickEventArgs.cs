@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+
+namespace DaltaNia.Models
+{
+    [DataContract]
+    public sealed class AdClickEventArgs
+    {
+        public AdClickEventArgs()
+        {
+        }
+    }
+}

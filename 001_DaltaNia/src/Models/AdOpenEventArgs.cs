@@ -1,0 +1,9 @@
+namespace DaltaNia.Models
+{
+    public sealed class AdOpenEventArgs
+    {
+        public AdOpenEventArgs()
+        {
+        }
+    }
+}

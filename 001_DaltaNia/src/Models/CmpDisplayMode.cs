@@ -1,0 +1,8 @@
+namespace DaltaNia.Models
+{
+    public enum CmpDisplayMode
+    {
+        Default = 0,
+        Popup = 1
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in of the Windows host for building and testing off Windows: what the XAML compiler would
+// generate for H5Loader.xaml (its x:Name fields used by the code-behind, and InitializeComponent).
+namespace DaltaNia.Controls.Game
+{
+    partial class H5Loader : global::Windows.UI.Xaml.Controls.UserControl
+    {
+        private global::Microsoft.UI.Xaml.Controls.WebView2 H5WebView;
+
+        private void InitializeComponent()
+        {
+            H5WebView = new global::Microsoft.UI.Xaml.Controls.WebView2();
+            Content = H5WebView;
+        }
+    }
+}

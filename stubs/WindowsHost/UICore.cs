@@ -1,0 +1,73 @@
+// Stand-in of the Windows host for building and testing off Windows: core window and dispatcher
+// (runs callbacks at once), view management and media sources.
+using System;
+using System.Threading.Tasks;
+using Windows.Foundation;
+
+namespace Windows.UI.Core
+{
+    public enum CoreDispatcherPriority { Idle = -2, Low = -1, Normal = 0, High = 1 }
+    public enum CoreWindowActivationState { CodeActivated = 0, Deactivated = 1, PointerActivated = 2 }
+    public delegate void DispatchedHandler();
+
+    public sealed class CoreDispatcher
+    {
+        public bool HasThreadAccess => true;
+        public IAsyncAction RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
+        {
+            agileCallback();
+            return Task.CompletedTask.AsAsyncAction();
+        }
+    }
+
+    public sealed class WindowSizeChangedEventArgs { public Size Size { get; set; } public bool Handled { get; set; } }
+    public sealed class VisibilityChangedEventArgs { public bool Visible { get; set; } public bool Handled { get; set; } }
+    public sealed class WindowActivatedEventArgs { public CoreWindowActivationState WindowActivationState { get; set; } public bool Handled { get; set; } }
+
+    public sealed class CoreWindow
+    {
+        private static readonly CoreWindow Instance = new CoreWindow();
+        public static CoreWindow GetForCurrentThread() => Instance;
+        public CoreDispatcher Dispatcher { get; } = new CoreDispatcher();
+        public bool Visible { get; set; } = true;
+        public event TypedEventHandler<CoreWindow, WindowActivatedEventArgs> Activated;
+        public event TypedEventHandler<CoreWindow, VisibilityChangedEventArgs> VisibilityChanged;
+        public void RaiseActivated(CoreWindowActivationState state) => Activated?.Invoke(this, new WindowActivatedEventArgs { WindowActivationState = state });
+        /// <summary>Sets Visible and raises VisibilityChanged.</summary>
+        public void RaiseVisibilityChanged(bool visible) { Visible = visible; VisibilityChanged?.Invoke(this, new VisibilityChangedEventArgs { Visible = visible }); }
+    }
+}
+
+namespace Windows.Media.Core
+{
+    using Windows.Storage;
+
+    public sealed class MediaSourceError { public Exception ExtendedError { get; set; } }
+    public sealed class MediaSourceOpenOperationCompletedEventArgs { public MediaSourceError Error { get; set; } }
+
+    public sealed class MediaSource : IDisposable
+    {
+        public StorageFile File { get; private set; }
+        public TimeSpan? Duration { get; set; }
+        public static MediaSource CreateFromStorageFile(StorageFile file) => new MediaSource { File = file };
+        public event TypedEventHandler<MediaSource, MediaSourceOpenOperationCompletedEventArgs> OpenOperationCompleted;
+        /// <summary>Plays the part of the media pipeline: sets Duration and raises OpenOperationCompleted.</summary>
+        public void RaiseOpenOperationCompleted(TimeSpan? duration, MediaSourceError error = null)
+        {
+            Duration = duration;
+            OpenOperationCompleted?.Invoke(this, new MediaSourceOpenOperationCompletedEventArgs { Error = error });
+        }
+        public void Dispose() { }
+    }
+}
+
+namespace Windows.Media.Playback
+{
+    public sealed class MediaPlayer
+    {
+        public double Volume { get; set; } = 1;
+        public bool IsPlaying { get; private set; }
+        public void Play() => IsPlaying = true;
+        public void Pause() => IsPlaying = false;
+    }
+}

@@ -1,0 +1,306 @@
+// Stand-in of the Windows host for building and testing off Windows: Windows.UI.Xaml elements as
+// plain objects (properties hold values, events can be raised); no rendering, layout or binding.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Windows.Foundation;
+using Windows.UI.Core;
+
+namespace Windows.UI.Xaml
+{
+    public enum Visibility { Visible = 0, Collapsed = 1 }
+    public enum HorizontalAlignment { Left = 0, Center = 1, Right = 2, Stretch = 3 }
+    public enum VerticalAlignment { Top = 0, Center = 1, Bottom = 2, Stretch = 3 }
+
+    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
+    public delegate void WindowSizeChangedEventHandler(object sender, WindowSizeChangedEventArgs e);
+
+    public class RoutedEventArgs : EventArgs { public object OriginalSource { get; set; } }
+    public sealed class SizeChangedEventArgs : RoutedEventArgs { public Size NewSize { get; set; } public Size PreviousSize { get; set; } }
+
+    public sealed class DependencyPropertyChangedEventArgs
+    {
+        public DependencyProperty Property { get; internal set; }
+        public object OldValue { get; internal set; }
+        public object NewValue { get; internal set; }
+    }
+
+    public class PropertyMetadata
+    {
+        public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback = null) { DefaultValue = defaultValue; PropertyChangedCallback = propertyChangedCallback; }
+        public object DefaultValue { get; }
+        public PropertyChangedCallback PropertyChangedCallback { get; }
+    }
+
+    public sealed class DependencyProperty
+    {
+        internal PropertyMetadata Metadata;
+        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata) => new DependencyProperty { Metadata = typeMetadata };
+        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata) => new DependencyProperty { Metadata = defaultMetadata };
+    }
+
+    public class DependencyObject
+    {
+        private readonly Dictionary<DependencyProperty, object> _values = new Dictionary<DependencyProperty, object>();
+        public CoreDispatcher Dispatcher => CoreWindow.GetForCurrentThread().Dispatcher;
+        public object GetValue(DependencyProperty dp) => _values.TryGetValue(dp, out var v) ? v : dp.Metadata?.DefaultValue;
+        public void SetValue(DependencyProperty dp, object value)
+        {
+            var old = GetValue(dp);
+            _values[dp] = value;
+            if (!Equals(old, value))
+                dp.Metadata?.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs { Property = dp, OldValue = old, NewValue = value });
+        }
+    }
+
+    public class UIElement : DependencyObject
+    {
+        public Visibility Visibility { get; set; }
+        public double Opacity { get; set; } = 1;
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public double Width { get; set; } = double.NaN;
+        public double Height { get; set; } = double.NaN;
+        public double ActualWidth { get; set; }
+        public double ActualHeight { get; set; }
+        public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
+        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
+        public object DataContext { get; set; }
+        public string Name { get; set; }
+        public DependencyObject Parent { get; internal set; }
+        public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
+        public event SizeChangedEventHandler SizeChanged;
+        public void UpdateLayout() { }
+        public void RaiseLoaded() => Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        public void RaiseUnloaded() => Unloaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        /// <summary>Sets ActualWidth/ActualHeight and raises SizeChanged.</summary>
+        public void RaiseSizeChanged(Size newSize)
+        {
+            var old = new Size(ActualWidth, ActualHeight);
+            ActualWidth = newSize.Width; ActualHeight = newSize.Height;
+            SizeChanged?.Invoke(this, new SizeChangedEventArgs { OriginalSource = this, NewSize = newSize, PreviousSize = old });
+        }
+    }
+
+    public class DataTemplate : DependencyObject { }
+
+    public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
+    public sealed class UnhandledExceptionEventArgs
+    {
+        public Exception Exception { get; set; }
+        public string Message { get; set; }
+        public bool Handled { get; set; }
+    }
+
+    public class Application
+    {
+        public static Application Current { get; } = new Application();
+        public event UnhandledExceptionEventHandler UnhandledException;
+    }
+
+    public sealed class Window
+    {
+        public static Window Current { get; } = new Window();
+        public Rect Bounds { get; set; } = new Rect(0, 0, 1280, 720);
+        public UIElement Content { get; set; }
+        public CoreWindow CoreWindow => CoreWindow.GetForCurrentThread();
+        public CoreDispatcher Dispatcher => CoreWindow.Dispatcher;
+        public event WindowSizeChangedEventHandler SizeChanged;
+        /// <summary>Sets Bounds and raises SizeChanged.</summary>
+        public void RaiseSizeChanged(Size size)
+        {
+            Bounds = new Rect(Bounds.X, Bounds.Y, size.Width, size.Height);
+            SizeChanged?.Invoke(this, new WindowSizeChangedEventArgs { Size = size });
+        }
+    }
+
+    public class DispatcherTimer
+    {
+        private Timer _timer;
+        public TimeSpan Interval { get; set; }
+        public bool IsEnabled => _timer != null;
+        public event EventHandler<object> Tick;
+        public void Start()
+        {
+            Stop();
+            var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
+            _timer = new Timer(_ => Tick?.Invoke(this, null), null, period, period);
+        }
+        public void Stop() { Interlocked.Exchange(ref _timer, null)?.Dispose(); }
+    }
+}
+
+namespace Windows.UI.Xaml.Data
+{
+    public interface IValueConverter
+    {
+        object Convert(object value, Type targetType, object parameter, string language);
+        object ConvertBack(object value, Type targetType, object parameter, string language);
+    }
+}
+
+namespace Windows.UI.Xaml.Media.Imaging
+{
+    public sealed class BitmapImage : DependencyObject
+    {
+        public BitmapImage() { }
+        public BitmapImage(Uri uriSource) { UriSource = uriSource; }
+        public Uri UriSource { get; set; }
+    }
+}
+
+namespace Windows.UI.Xaml.Media.Animation
+{
+    public sealed class Storyboard : DependencyObject
+    {
+        public event EventHandler<object> Completed;
+        public void Begin() => Completed?.Invoke(this, null);
+        public void Stop() { }
+    }
+    public class NavigationTransitionInfo : DependencyObject { }
+    public sealed class EntranceNavigationTransitionInfo : NavigationTransitionInfo { }
+}
+
+namespace Windows.UI.Xaml.Navigation
+{
+    using Windows.UI.Xaml.Media.Animation;
+
+    public enum NavigationMode { New = 0, Back = 1, Forward = 2, Refresh = 3 }
+
+    public sealed class NavigationEventArgs
+    {
+        public object Content { get; set; }
+        public object Parameter { get; set; }
+        public Type SourcePageType { get; set; }
+        public NavigationMode NavigationMode { get; set; }
+        public NavigationTransitionInfo NavigationTransitionInfo { get; set; }
+    }
+
+    public sealed class NavigatingCancelEventArgs
+    {
+        public bool Cancel { get; set; }
+        public object Parameter { get; set; }
+        public Type SourcePageType { get; set; }
+        public NavigationMode NavigationMode { get; set; }
+    }
+}
+
+namespace Windows.UI.Xaml.Controls
+{
+    using Windows.Media.Core;
+    using Windows.Media.Playback;
+    using Windows.UI.Xaml.Media.Animation;
+    using Windows.UI.Xaml.Navigation;
+
+    public class Control : FrameworkElement { }
+
+    public class ContentControl : Control
+    {
+        private object _content;
+        public object Content
+        {
+            get => _content;
+            set
+            {
+                if (_content is FrameworkElement old && old.Parent == this) old.Parent = null;
+                _content = value;
+                if (value is FrameworkElement fe) fe.Parent = this;
+            }
+        }
+    }
+
+    public class UserControl : Control
+    {
+        public UIElement Content { get; set; }
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public IList<UIElement> Children { get; } = new List<UIElement>();
+    }
+
+    public class Grid : Panel { }
+
+    public class DataTemplateSelector
+    {
+        public DataTemplate SelectTemplate(object item, DependencyObject container) => SelectTemplateCore(item, container);
+        protected virtual DataTemplate SelectTemplateCore(object item, DependencyObject container) => null;
+    }
+
+    public class Page : UserControl
+    {
+        public Frame Frame { get; internal set; }
+        protected internal virtual void OnNavigatedTo(NavigationEventArgs e) { }
+        protected internal virtual void OnNavigatingFrom(NavigatingCancelEventArgs e) { }
+        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e) { }
+    }
+
+    /// <summary>Navigate creates the page, makes it Content and calls its navigation overrides.</summary>
+    public class Frame : ContentControl
+    {
+        private readonly Stack<(Type type, object parameter)> _back = new Stack<(Type, object)>();
+        private (Type type, object parameter) _current;
+        public bool CanGoBack => _back.Count > 0;
+
+        public bool Navigate(Type sourcePageType, object parameter = null)
+        {
+            if (!Show(sourcePageType, parameter, NavigationMode.New)) return false;
+            return true;
+        }
+
+        public void GoBack(NavigationTransitionInfo transitionInfoOverride = null) { if (CanGoBack) { var (t, p) = _back.Peek(); if (Show(t, p, NavigationMode.Back)) _back.Pop(); } }
+
+        private bool Show(Type type, object parameter, NavigationMode mode)
+        {
+            var old = Content as Page;
+            if (old != null)
+            {
+                var cancel = new NavigatingCancelEventArgs { Parameter = parameter, SourcePageType = type, NavigationMode = mode };
+                old.OnNavigatingFrom(cancel);
+                if (cancel.Cancel) return false;
+            }
+            var page = (Page)Activator.CreateInstance(type, true);
+            page.Frame = this;
+            if (mode == NavigationMode.New && _current.type != null) _back.Push(_current);
+            _current = (type, parameter);
+            var args = new NavigationEventArgs { Content = page, Parameter = parameter, SourcePageType = type, NavigationMode = mode };
+            old?.OnNavigatedFrom(args);
+            Content = page;
+            page.OnNavigatedTo(args);
+            return true;
+        }
+    }
+
+    public sealed class MediaPlayerElement : Control
+    {
+        public MediaSource Source { get; set; }
+        public bool AutoPlay { get; set; }
+        public MediaPlayer MediaPlayer { get; set; } = new MediaPlayer();
+    }
+}
+
+namespace Windows.UI.Xaml.Controls.Primitives
+{
+    public sealed class Popup : FrameworkElement
+    {
+        private bool _isOpen;
+        public UIElement Child { get; set; }
+        public bool IsOpen
+        {
+            get => _isOpen;
+            set
+            {
+                if (_isOpen == value) return;
+                _isOpen = value;
+                (value ? Opened : Closed)?.Invoke(this, null);
+            }
+        }
+        public event EventHandler<object> Opened;
+        public event EventHandler<object> Closed;
+    }
+}

@@ -8,5 +8,17 @@ namespace DaltaNia.Models
         public AdClickEventArgs()
         {
         }
+
+        [DataMember]
+        public string UnitId { get; set; }
+
+        [DataMember]
+        public string ResourceId { get; set; }
+
+        [DataMember]
+        public string MaterialId { get; set; }
+
+        [DataMember]
+        public string RewardId { get; set; }
     }
 }

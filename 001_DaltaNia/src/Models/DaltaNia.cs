@@ -17,7 +17,8 @@ namespace DaltaNia.Models
     internal enum CmpPresentationMode
     {
         Default = 0,
-        Popup = 1
+        Popup = 1,
+        Native = 2
     }
 
     internal enum CoupletSide

@@ -5,5 +5,7 @@ namespace DaltaNia.Models
         public OpenCloseArgs()
         {
         }
+
+        public bool IsOpen { get; set; }
     }
 }

@@ -4,12 +4,17 @@
  * with NaN sizes.
  */
 using System.Runtime.Serialization;
+using Windows.UI.Xaml;
 
 namespace DaltaNia.Models
 {
     class CmpResult : ICmpResultClass
     {
         public CmpResult() { }
+
+        public bool Success { get; set; }
+
+        public string Payload { get; set; }
     }
 
     class DefaultCmpSettingOptions : ICmpSettingOptions
@@ -26,12 +31,24 @@ namespace DaltaNia.Models
         public CmpPresentationMode DisplayMode => CmpPresentationMode.Popup;
 
         public bool IgnoreExpiredCheck { get; set; }
+
+        public double Width { get; set; }
+
+        public double Height { get; set; }
     }
 
     [DataContract]
     class CommandObject : ICommandObjectClass
     {
         public CommandObject() { }
+
+        [DataMember(Name = "type")]
+        public string CommandType { get; set; }
+
+        [DataMember(Name = "payload")]
+        public string Payload { get; set; }
+
+        public object Owner { get; set; }
     }
 
     class GoogleAdEventArgs : IUniversalGoogleAdEventArgsClass
@@ -57,5 +74,43 @@ namespace DaltaNia.Models
 
         public double Height { get; set; } = double.NaN;
         public GoogleContentAdSettings() { }
+    }
+
+    /// <summary>
+    /// The options every ad format reads: the media type to ask for, and whether preloaded ads
+    /// of the unit are dropped when the ad closes.
+    /// </summary>
+    class AdSettings : IAdSettingOptions, IAdPreloadCleanupOptions
+    {
+        public string MediaType { get; set; }
+
+        public bool ClearPreloadOnClose { get; set; }
+    }
+
+    class BannerAdSettings : AdSettings
+    {
+        public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Center;
+
+        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Bottom;
+    }
+
+    class CoupletAdSettings : AdSettings
+    {
+        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Center;
+
+        public CoupletSide CoupletDisplayMode { get; set; }
+    }
+
+    /// <summary>
+    /// Container is the Panel or ContentControl of the host page that receives the ad.
+    /// </summary>
+    class CustomAdSettings : AdSettings
+    {
+        public object Container { get; set; }
+    }
+
+    class RewardAdSettings : AdSettings
+    {
+        public string Comment { get; set; }
     }
 }

@@ -36,18 +36,60 @@ namespace DaltaNia.Bridge
     [global::Windows.Foundation.Metadata.ActivatableAttribute(16777216u)]
     public sealed class AdHostBridge : global::DaltaNia.Bridge.IAdHostBridgeClass, global::Windows.Foundation.IStringable
     {
+        private readonly global::DaltaNia.Bridge.AdHostBridgeImpl _impl = new global::DaltaNia.Bridge.AdHostBridgeImpl();
+        private readonly global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<global::System.EventHandler<global::DaltaNia.Bridge.AdHostBridgeExchangeArgs>, global::System.Runtime.InteropServices.WindowsRuntime.EventRegistrationToken>> _handlers = new();
+
         /// <summary>
-        /// These `extern` members declare the public surface and have no body here.
+        /// The members pass on to `AdHostBridgeImpl`, which raises the event and waits for the
+        /// deferral.
         /// </summary>
-        public extern AdHostBridge();
+        public AdHostBridge()
+        {
+        }
         [global::Windows.Foundation.Metadata.OverloadAttribute("MgExchange1")]
-        public extern string MgExchange([global::System.Runtime.InteropServices.In] string method);
+        public string MgExchange([global::System.Runtime.InteropServices.In] string method) => _impl.MgExchange(method);
         [global::Windows.Foundation.Metadata.OverloadAttribute("MgExchange2")]
-        public extern string MgExchange([global::System.Runtime.InteropServices.In] string method, [global::System.Runtime.InteropServices.In] string param);
+        public string MgExchange([global::System.Runtime.InteropServices.In] string method, [global::System.Runtime.InteropServices.In] string param) => _impl.MgExchange(method, param);
         /// <summary>
         /// Explicit `IStringable` implementation, so it is reached only through that interface.
         /// </summary>
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
+
+        /// <summary>
+        /// Handlers receive this bridge as the sender, so they can read the ids it carries.
+        /// </summary>
+        public event global::System.EventHandler<global::DaltaNia.Bridge.AdHostBridgeExchangeArgs> MessageExchange
+        {
+            add
+            {
+                var token = _impl.add_MessageExchange((sender, args) => value(this, new global::DaltaNia.Bridge.AdHostBridgeExchangeArgs(args)));
+                lock (_handlers)
+                {
+                    _handlers.Add(new(value, token));
+                }
+            }
+            remove
+            {
+                lock (_handlers)
+                {
+                    var index = _handlers.FindIndex(h => h.Key == value);
+                    if (index < 0)
+                    {
+                        return;
+                    }
+                    _impl.remove_MessageExchange(_handlers[index].Value);
+                    _handlers.RemoveAt(index);
+                }
+            }
+        }
+
+        public string AdUnitId { get; set; }
+
+        public string AdContextUuid { get; set; }
+
+        public string AdKey { get; set; }
+
+        public object Owner { get; set; }
     }
 }
 namespace DaltaNia.Bridge
@@ -65,6 +107,10 @@ namespace DaltaNia.Bridge
         public MessageExchangeArgs()
         {
         }
+        public string Method { get; set; }
+        public string Param { get; set; }
+        public string Result { get; set; }
+        public global::Windows.Foundation.Deferral Deferral { get; set; }
     }
 }
 namespace DaltaNia.Bridge

@@ -62,7 +62,7 @@ internal sealed class ApplicationManager2
             // A failed result is returned unchanged, with no token stored and no timer started.
             if (svrRet.ReturnValue)
             {
-                if (svrRet.Tag is Models.AccessTokenInfo someObject)
+                if (svrRet.Tag is Models.AccessToken someObject)
                 {
                     AccessToken = someObject;
                 }
@@ -208,7 +208,7 @@ internal sealed class ApplicationManager2
                 // the old token stays.
                 if (svrRet.ReturnValue)
                 {
-                    if (svrRet.Tag is Models.AccessTokenInfo someObject)
+                    if (svrRet.Tag is Models.AccessToken someObject)
                     {
                         AccessToken = someObject;
                     }
@@ -279,7 +279,7 @@ internal sealed class ApplicationManager2
     }
 
 #region UnitySetInputEvent
-    public static event System.EventHandler<Models.OpenCloseArgs2> UnitySetInputEvent;
+    public static event System.EventHandler<Models.OpenCloseArgs> UnitySetInputEvent;
 
     /// <summary>
     /// Copying the delegate to a local first means a handler removed between the null check and the
@@ -364,7 +364,7 @@ internal sealed class ApplicationManager2
     public static bool SetupCompletedSuccessfully
         => string.IsNullOrEmpty(AccessToken?.Token) == false;
 
-    public static Models.AccessTokenInfo AccessToken { get; set; }
+    public static Models.AccessToken AccessToken { get; set; }
 
     public static string AppId { get; private set; }
 

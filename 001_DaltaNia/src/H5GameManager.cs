@@ -12,7 +12,11 @@ namespace DaltaNia
     /// </summary>
     public sealed class H5GameManager
     {
-        public static event EventHandler<int> NavigationCompletedEvent;
+        public static event EventHandler<int> NavigationCompletedEvent
+        {
+            add => H5GameManager2.NavigationCompletedEvent += value;
+            remove => H5GameManager2.NavigationCompletedEvent -= value;
+        }
 
         public static void Start(string uri)
         {

@@ -1,0 +1,6 @@
+namespace DaltaNia.Services.Advertising
+{
+    static class AdServerService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace DaltaNia.ViewModels
+{
+    class H5LoaderViewModel
+    {
+    }
+}

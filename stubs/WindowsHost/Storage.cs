@@ -89,6 +89,18 @@ namespace Windows.ApplicationModel.Activation
 {
     public enum ActivationKind { Launch = 0, ToastNotification = 1010 }
     public interface IActivatedEventArgs { ActivationKind Kind { get; } }
+
+    public sealed class LaunchActivatedEventArgs : IActivatedEventArgs
+    {
+        public ActivationKind Kind => ActivationKind.Launch;
+        public string Arguments { get; set; }
+    }
+
+    public sealed class ToastNotificationActivatedEventArgs : IActivatedEventArgs
+    {
+        public ActivationKind Kind => ActivationKind.ToastNotification;
+        public string Argument { get; set; }
+    }
 }
 
 namespace Windows.ApplicationModel.Resources

@@ -70,6 +70,7 @@ namespace Windows.UI.Xaml
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public object DataContext { get; set; }
+        public object Tag { get; set; }
         public string Name { get; set; }
         public DependencyObject Parent { get; internal set; }
         public event RoutedEventHandler Loaded;
@@ -141,6 +142,28 @@ namespace Windows.UI.Xaml.Data
     {
         object Convert(object value, Type targetType, object parameter, string language);
         object ConvertBack(object value, Type targetType, object parameter, string language);
+    }
+}
+
+namespace Windows.UI.Xaml.Media
+{
+    using global::System.Collections.Generic;
+    using Windows.UI.Xaml.Controls;
+
+    /// <summary>Children are a panel's Children, or the single Content of a content or user control.</summary>
+    public static class VisualTreeHelper
+    {
+        private static IList<object> Children(DependencyObject reference) => reference switch
+        {
+            Panel panel => new List<object>(panel.Children),
+            ContentControl content when content.Content != null => new List<object> { content.Content },
+            UserControl user when user.Content != null => new List<object> { user.Content },
+            _ => new List<object>()
+        };
+
+        public static int GetChildrenCount(DependencyObject reference) => Children(reference).Count;
+
+        public static DependencyObject GetChild(DependencyObject reference, int childIndex) => Children(reference)[childIndex] as DependencyObject;
     }
 }
 

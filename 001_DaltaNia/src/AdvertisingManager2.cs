@@ -37,7 +37,8 @@ internal sealed class AdvertisingManager2
     /// </summary>
     public static Task<ApiResult> ShowAd(string unitId, AdFormat adType, IAdSettingOptions options, bool preloadRequired)
     {
-        var tcs = new TaskCompletionSource<ApiResult>();
+        // The controls' Show resumes after the control's own Close has returned, on the UI thread.
+        var tcs = new TaskCompletionSource<ApiResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         DispatcherHelper.SafeInvoke(() =>
         {
             try

@@ -1,6 +1,9 @@
 // Stand-in of the Windows host for building and testing off Windows: core window and dispatcher
-// (runs callbacks at once), view management and media sources.
+// (runs callbacks on the UI thread that Application.Start pumps, or at once before it runs),
+// view management and media sources.
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 
@@ -12,12 +15,70 @@ namespace Windows.UI.Core
 
     public sealed class CoreDispatcher
     {
-        public bool HasThreadAccess => true;
+        /// <summary>The UI thread's queue while Application.Start pumps it; null before.</summary>
+        internal static UiThreadContext UiContext { get; set; }
+
+        public bool HasThreadAccess => UiContext == null || SynchronizationContext.Current == UiContext;
+
         public IAsyncAction RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
         {
-            agileCallback();
-            return Task.CompletedTask.AsAsyncAction();
+            var context = UiContext;
+            if (context == null)
+            {
+                agileCallback();
+                return Task.CompletedTask.AsAsyncAction();
+            }
+            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            context.Post(_ =>
+            {
+                try { agileCallback(); done.SetResult(); }
+                catch (Exception e) { done.SetException(e); }
+            }, null);
+            return done.Task.AsAsyncAction();
         }
+    }
+
+    /// <summary>
+    /// The UI thread's message queue: one thread runs the posted callbacks in order, so an await on
+    /// the UI thread resumes after the current callback returns.
+    /// </summary>
+    internal sealed class UiThreadContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> _queue = new();
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { _queue.Add((d, state)); }
+            catch (InvalidOperationException) { } // the loop has ended
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (Current == this) { d(state); return; }
+            using var done = new ManualResetEventSlim();
+            Post(s => { try { d(s); } finally { done.Set(); } }, state);
+            done.Wait();
+        }
+
+        public void Run()
+        {
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception e)
+                {
+                    // As on Windows: the app's UnhandledException handlers may mark it handled.
+                    var args = new Windows.UI.Xaml.UnhandledExceptionEventArgs { Exception = e, Message = e.Message };
+                    Windows.UI.Xaml.Application.Current.RaiseUnhandledException(args);
+                    if (!args.Handled) throw;
+                }
+            }
+        }
+
+        public void Complete() => _queue.CompleteAdding();
     }
 
     public sealed class WindowSizeChangedEventArgs { public Size Size { get; set; } public bool Handled { get; set; } }

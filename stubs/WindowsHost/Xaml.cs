@@ -98,10 +98,39 @@ namespace Windows.UI.Xaml
         public bool Handled { get; set; }
     }
 
+    public sealed class ApplicationInitializationCallbackParams { }
+    public delegate void ApplicationInitializationCallback(ApplicationInitializationCallbackParams p);
+
     public class Application
     {
         public static Application Current { get; } = new Application();
         public event UnhandledExceptionEventHandler UnhandledException;
+
+        /// <summary>
+        /// Makes the calling thread the UI thread: runs the callback on it, then every callback the
+        /// dispatcher, timers and awaits post, until Exit.
+        /// </summary>
+        public static void Start(ApplicationInitializationCallback callback)
+        {
+            var previous = SynchronizationContext.Current;
+            var context = new UiThreadContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            CoreDispatcher.UiContext = context;
+            try
+            {
+                context.Post(_ => callback(new ApplicationInitializationCallbackParams()), null);
+                context.Run();
+            }
+            finally
+            {
+                CoreDispatcher.UiContext = null;
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        public void Exit() => CoreDispatcher.UiContext?.Complete();
+
+        internal void RaiseUnhandledException(UnhandledExceptionEventArgs args) => UnhandledException?.Invoke(this, args);
     }
 
     public sealed class Window
@@ -130,7 +159,13 @@ namespace Windows.UI.Xaml
         {
             Stop();
             var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
-            _timer = new Timer(_ => Tick?.Invoke(this, null), null, period, period);
+            // Ticks run on the UI thread while Application.Start pumps it.
+            _timer = new Timer(_ =>
+            {
+                var context = CoreDispatcher.UiContext;
+                if (context == null) Tick?.Invoke(this, null);
+                else context.Post(__ => { if (_timer != null) Tick?.Invoke(this, null); }, null);
+            }, null, period, period);
         }
         public void Stop() { Interlocked.Exchange(ref _timer, null)?.Dispose(); }
     }

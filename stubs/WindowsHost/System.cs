@@ -31,9 +31,13 @@ namespace Windows.System.Threading
         public static ThreadPoolTimer CreatePeriodicTimer(TimerElapsedHandler handler, TimeSpan period)
         {
             var t = new ThreadPoolTimer { Period = period };
+            t._handler = handler;
             t._timer = new global::System.Threading.Timer(_ => handler(t), null, period, period);
             return t;
         }
+        private TimerElapsedHandler _handler;
+        /// <summary>Plays one elapse of the period now, as a host whose clock has moved on.</summary>
+        public void Fire() => _handler(this);
         public void Cancel() => _timer?.Dispose();
     }
 }

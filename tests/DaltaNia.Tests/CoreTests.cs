@@ -112,4 +112,31 @@ public sealed class CoreTests
         Assert.False((await tcs.Task).ReturnValue);
         Assert.False(AdPreloader.TryConsumeContext(unitId, out _));
     }
+
+    [Fact]
+    public void Preload_WebSlotThatFailsToRender_IsReloadedTwiceThenDropped() => UiThread.Run(async () =>
+    {
+        await _fixture.InitializeAsync();
+        const string unitId = "web-unit";
+        AdPreloader.ClearPreloadContexts(unitId);
+        var tcs = new TaskCompletionSource<ApiResult>();
+        AdPreloader.Preload(unitId, AdFormat.Interstitial, "web", tcs, false);
+
+        var contexts = (Dictionary<string, AdContextList>)typeof(AdPreloader)
+            .GetField("_adContexts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        AdSubContext slot = null;
+        Assert.True(await Wait.Until(() => contexts.TryGetValue(unitId, out var list) && list[0].SubContexts.TryGetValue(unitId + "_0", out slot)));
+        // The page's script calls the bridge it was given as MGADSDK.
+        var bridge = (DaltaNia.Bridge.AdHostBridge)slot.WebView.CoreWebView2.HostObjects["MGADSDK"];
+        const string notRendered = "{\"type\":\"googleAdSlot\",\"payload\":\"false\"}";
+
+        bridge.MgExchange("googleAdSlot", notRendered);
+        bridge.MgExchange("googleAdSlot", notRendered);
+        Assert.Equal(2, slot.RetryTimes);
+        Assert.False(tcs.Task.IsCompleted);
+
+        bridge.MgExchange("googleAdSlot", notRendered);
+        Assert.False((await tcs.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+        Assert.False(AdPreloader.TryConsumeContext(unitId, out _));
+    });
 }

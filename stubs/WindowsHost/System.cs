@@ -32,7 +32,7 @@ namespace Windows.System.Threading
         {
             var t = new ThreadPoolTimer { Period = period };
             t._handler = handler;
-            t._timer = new global::System.Threading.Timer(_ => handler(t), null, period, period);
+            t._timer = new global::System.Threading.Timer(_ => t.Fire(), null, period, period);
             return t;
         }
         private TimerElapsedHandler _handler;

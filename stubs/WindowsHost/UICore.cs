@@ -52,14 +52,6 @@ namespace Windows.UI.Core
             catch (InvalidOperationException) { } // the loop has ended
         }
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (Current == this) { d(state); return; }
-            using var done = new ManualResetEventSlim();
-            Post(s => { try { d(s); } finally { done.Set(); } }, state);
-            done.Wait();
-        }
-
         public void Run()
         {
             foreach (var (callback, state) in _queue.GetConsumingEnumerable())

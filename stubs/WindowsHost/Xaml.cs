@@ -160,12 +160,8 @@ namespace Windows.UI.Xaml
             Stop();
             var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
             // Ticks run on the UI thread while Application.Start pumps it.
-            _timer = new Timer(_ =>
-            {
-                var context = CoreDispatcher.UiContext;
-                if (context == null) Tick?.Invoke(this, null);
-                else context.Post(__ => { if (_timer != null) Tick?.Invoke(this, null); }, null);
-            }, null, period, period);
+            _timer = new Timer(_ => CoreWindow.GetForCurrentThread().Dispatcher.RunAsync(CoreDispatcherPriority.Normal,
+                () => { if (_timer != null) Tick?.Invoke(this, null); }), null, period, period);
         }
         public void Stop() { Interlocked.Exchange(ref _timer, null)?.Dispose(); }
     }

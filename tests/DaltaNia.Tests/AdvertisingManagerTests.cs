@@ -34,9 +34,6 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         return items.ToList();
     }
 
-    private List<string> Reported(string route, string unitId) =>
-        _fixture.Server.Reports.ToList().Where(r => r.Route == route && r.Body.ToString().Contains(unitId)).Select(r => r.Body.ToString()).ToList();
-
     [Theory]
     [InlineData("fullscreen-unit", AdType.FullScreen)]
     [InlineData("interstitial-unit", AdType.Interstitial)]
@@ -64,7 +61,7 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
             var result = await show.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.NotNull(result);
             Assert.Equal(unitId, closed?.UnitId);
-            Assert.True(await Wait.Until(() => Reported("push/close", unitId).Count > 0), "the close was not reported");
+            Assert.True(await Wait.Until(() => _fixture.Reported("push/close", unitId).Count > 0), "the close was not reported");
         }
         finally
         {
@@ -106,7 +103,7 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
             Assert.Equal(unitId, clicked?.UnitId);
             Assert.Equal("r-full-1", clicked.ResourceId);
             Assert.Contains(new Uri("https://example.com/?cid=ad-fullscreen-unit:r-full-1"), Windows.System.Launcher.LaunchedUris);
-            Assert.True(await Wait.Until(() => Reported("events", unitId).Any(b => b.Contains("clicked"))));
+            Assert.True(await Wait.Until(() => _fixture.Reported("events", unitId).Any(b => b.Contains("clicked"))));
             AdvertisingManager.CloseAd(unitId);
             await show.WaitAsync(TimeSpan.FromSeconds(5));
         }
@@ -126,7 +123,7 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         {
             AdvertisingManager.ToastAd(new Windows.ApplicationModel.Activation.ToastNotificationActivatedEventArgs { Argument = "campaign=x&adUnitId=toast-unit" });
             Assert.Equal("toast-unit", clicked?.UnitId);
-            Assert.True(await Wait.Until(() => Reported("push/toast", "toast-unit").Count > 0));
+            Assert.True(await Wait.Until(() => _fixture.Reported("push/toast", "toast-unit").Count > 0));
         }
         finally
         {

@@ -27,7 +27,7 @@ public sealed class ApplicationManagerTests
         Assert.Equal(ServerFixture.AppId, ApplicationManager.AppId);
         Assert.False(string.IsNullOrEmpty(ApplicationManager.AccessToken?.Token));
         var session = ApplicationManager.AccessToken.SessionId;
-        Assert.True(await Wait.Until(() => _fixture.Server.Reports.ToList().Any(r => r.Route == "installs/report" && r.Body.ToString().Contains(session))));
+        Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", session).Count > 0));
     }
 
     [Fact]
@@ -37,7 +37,7 @@ public sealed class ApplicationManagerTests
         var session = ApplicationManager.AccessToken.SessionId;
         _fixture.Server.AddPendingInstall(session, "product-9", "banner-unit");
         ApplicationManager2.CheckInstallTasks();
-        Assert.True(await Wait.Until(() => _fixture.Server.Reports.ToList().Any(r => r.Route == "installs/report" && r.Body.ToString().Contains("product-9"))));
+        Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", "product-9").Count > 0));
     }
 
     private static ThreadPoolTimer RefreshTimer() =>
@@ -62,7 +62,7 @@ public sealed class ApplicationManagerTests
     }
 
     [Fact]
-    public void CmpExpiry_MissingOrNotALongIsExpired_TheExpirySecondIsStillValid()
+    public void CmpExpiry_MissingOrNotALongIsExpired_FutureIsValid_PastIsExpired()
     {
         var values = ApplicationData.Current.LocalSettings.Values;
         values.Remove("CmpExpiredTs");

@@ -52,9 +52,14 @@ async Task Run()
     {
         await ShowAndClose($"ShowAd {type} {unit}", unit, AdvertisingManager.ShowAd(unit, type).AsTask());
     }
-    // A custom ad is placed in a container given by the library's own (internal) options type;
-    // without it the control is built and loads, but is placed nowhere and stays open.
-    await ShowAndClose("ShowAd Custom custom-unit", "custom-unit", AdvertisingManager.ShowAd("custom-unit", AdType.Custom).AsTask());
+    // A custom ad is placed in the calling app's own container.
+    var container = new Grid();
+    root.Children.Add(container);
+    var custom = AdvertisingManager.ShowAd("custom-unit", AdType.Custom, new CustomAdSettings { MediaType = "Custom", Container = container }).AsTask();
+    await Task.Delay(300);
+    Console.WriteLine($"ShowAd Custom custom-unit: shown in its own grid: {container.Children.Count == 1}");
+    await ShowAndClose("  CloseAd custom-unit", "custom-unit", custom);
+    root.Children.Remove(container);
     await ShowAndClose("ShowAd unknown unit", "no-such-unit", AdvertisingManager.ShowAd("no-such-unit", AdType.Banner).AsTask());
 
     AdvertisingManager.SetupExitunitId("fullscreen-unit");

@@ -52,9 +52,11 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         try
         {
             // A custom ad is placed in the calling app's own container.
-            var options = adType == AdType.Custom ? new CustomAdSettings { MediaType = "Custom", Container = new Grid() } : null;
+            var container = new Grid();
+            var options = adType == AdType.Custom ? new CustomAdSettings { MediaType = "Custom", Container = container } : null;
             var show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();
             Assert.True(await Wait.Until(() => opened == 1));
+            Assert.Equal(adType == AdType.Custom ? 1 : 0, container.Children.Count);
             Assert.True(await Wait.Until(() => Items(unitId, adType).Any(i => i.Ad?.ResourceId != null)), "the view model loaded no ad");
 
             AdvertisingManager.CloseAd(unitId);

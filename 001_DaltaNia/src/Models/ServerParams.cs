@@ -17,18 +17,22 @@ namespace DaltaNia.Models
         public string Payload { get; set; }
     }
 
-    class DefaultCmpSettingOptions : ICmpSettingOptions
+    public sealed class DefaultCmpSettingOptions : ICmpSettingOptions
     {
-        public CmpPresentationMode DisplayMode => CmpPresentationMode.Default;
+        public CmpDisplayMode DisplayMode => CmpDisplayMode.Default;
+
+        CmpPresentationMode ICmpSettingOptions.DisplayMode => (CmpPresentationMode)DisplayMode;
 
         public bool IgnoreExpiredCheck { get; set; }
 
         public DefaultCmpSettingOptions() { }
     }
 
-    class PopupCmpSettingOptions : ICmpSettingOptions, IPopupCmpSettingOptionsClass
+    public sealed class PopupCmpSettingOptions : ICmpSettingOptions, IPopupCmpSettingOptionsClass
     {
-        public CmpPresentationMode DisplayMode => CmpPresentationMode.Popup;
+        public CmpDisplayMode DisplayMode => CmpDisplayMode.Popup;
+
+        CmpPresentationMode ICmpSettingOptions.DisplayMode => (CmpPresentationMode)DisplayMode;
 
         public bool IgnoreExpiredCheck { get; set; }
 
@@ -80,36 +84,36 @@ namespace DaltaNia.Models
     /// The options every ad format reads: the media type to ask for, and whether preloaded ads
     /// of the unit are dropped when the ad closes.
     /// </summary>
-    class AdSettings : IAdSettingOptions, IAdPreloadCleanupOptions
+    public class AdSettings : IAdSettingOptions, IAdPreloadCleanupOptions
     {
         public string MediaType { get; set; }
 
         public bool ClearPreloadOnClose { get; set; }
     }
 
-    class BannerAdSettings : AdSettings
+    public sealed class BannerAdSettings : AdSettings
     {
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Center;
 
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Bottom;
     }
 
-    class CoupletAdSettings : AdSettings
+    public sealed class CoupletAdSettings : AdSettings
     {
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Center;
 
-        public CoupletSide CoupletDisplayMode { get; set; }
+        public CoupletDisplayMode CoupletDisplayMode { get; set; }
     }
 
     /// <summary>
     /// Container is the Panel or ContentControl of the host page that receives the ad.
     /// </summary>
-    class CustomAdSettings : AdSettings
+    public sealed class CustomAdSettings : AdSettings
     {
         public object Container { get; set; }
     }
 
-    class RewardAdSettings : AdSettings
+    public sealed class RewardAdSettings : AdSettings
     {
         public string Comment { get; set; }
     }

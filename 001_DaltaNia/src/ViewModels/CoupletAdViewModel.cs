@@ -200,7 +200,7 @@ namespace DaltaNia.ViewModels
             if (options is CoupletAdSettings coupletAdOptions)
             {
                 ControlVerticalAlignment = coupletAdOptions.VerticalAlignment;
-                switch (coupletAdOptions.CoupletDisplayMode)
+                switch ((CoupletSide)coupletAdOptions.CoupletDisplayMode)
                 {
                     case CoupletSide.LeftOnly:
                         RightEnable = false;

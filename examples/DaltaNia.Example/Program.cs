@@ -78,7 +78,7 @@ async Task Run()
     Console.WriteLine($"AdHostBridge.MgExchange: {bridge.MgExchange("hello", "world")}");
 
     await Task.Delay(500);
-    Console.WriteLine($"server recorded: {string.Join(", ", server.Reports.ToList().Select(r => r.Route))}");
+    Console.WriteLine($"server recorded: {string.Join(", ", server.Reports.Select(r => r.Route))}");
 }
 
 async Task ShowAndClose(string label, string unitId, Task<AsyncProcessResult> show)

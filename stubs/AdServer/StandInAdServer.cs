@@ -12,26 +12,36 @@ namespace DaltaNia.Stubs.AdServer;
 public sealed class StandInAdServer : IDisposable
 {
     private sealed class Session { public string Id; public string AppId; public string Token; public string RefreshToken; public string Region; }
+    private sealed class App { public string SecretKey; public bool AdClosable; public int AdRotationInterval; }
     private sealed class ApiError : Exception { public int Code; public ApiError(int code, string message) : base(message) { Code = code; } }
 
     private readonly HttpListener _listener = new();
     private readonly object _gate = new();
-    private readonly Dictionary<string, string> _apps = new();
+    private readonly Dictionary<string, App> _apps = new();
     private readonly Dictionary<string, JsonArray> _units = new();
     private readonly Dictionary<string, Session> _byToken = new();
     private readonly Dictionary<string, Session> _bySession = new();
     private readonly List<(string Session, string ProductId, string UnitId)> _pending = new();
+    private readonly HashSet<string> _media = new();
+    private readonly List<(string Route, JsonElement Body)> _reports = new();
 
     public string BaseAddress { get; }
-    public List<(string Route, JsonElement Body)> Reports { get; } = new();
+
+    /// <summary>A copy of the reports recorded so far, taken under the server's lock.</summary>
+    public List<(string Route, JsonElement Body)> Reports { get { lock (_gate) return _reports.ToList(); } }
 
     private StandInAdServer(string baseAddress, JsonNode data)
     {
         BaseAddress = baseAddress;
         foreach (var app in data["apps"]?.AsArray() ?? new JsonArray())
-            _apps[(string)app["appId"]] = (string)app["secretKey"];
+            _apps[(string)app["appId"]] = new App { SecretKey = (string)app["secretKey"], AdClosable = (bool?)app["adClosable"] ?? true, AdRotationInterval = (int?)app["adRotationInterval"] ?? 0 };
         foreach (var unit in data["units"]?.AsObject() ?? new JsonObject())
+        {
             _units[unit.Key] = unit.Value?.AsArray() ?? new JsonArray();
+            foreach (var ad in _units[unit.Key])
+                foreach (var kind in ad?["media"]?.AsObject() ?? new JsonObject())
+                    _media.Add(((string)kind.Value?["url"] ?? "").Trim('/'));
+        }
     }
 
     public static StandInAdServer Start(string dataFile = null)
@@ -77,6 +87,12 @@ public sealed class StandInAdServer : IDisposable
             var path = ctx.Request.Url.AbsolutePath.Trim('/');
             if (ctx.Request.HttpMethod == "GET" && path.StartsWith("media/"))
             {
+                // Only the media that the data file lists is served.
+                if (!_media.Contains(path))
+                {
+                    ctx.Response.StatusCode = 404;
+                    return;
+                }
                 var bytes = path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? TinyPng() : Encoding.ASCII.GetBytes("stand-in video bytes for " + path);
                 ctx.Response.ContentType = path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "video/mp4";
                 ctx.Response.OutputStream.Write(bytes);
@@ -100,8 +116,8 @@ public sealed class StandInAdServer : IDisposable
         if (req.HttpMethod != "POST") throw new ApiError(404, "unknown route");
         var appId = req.Headers["X-App-Id"];
         var timestamp = req.Headers["X-Timestamp"] ?? "";
-        if (appId == null || !_apps.TryGetValue(appId, out var secret)) throw new ApiError(401, "unknown app");
-        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret));
+        if (appId == null || !_apps.TryGetValue(appId, out var app)) throw new ApiError(401, "unknown app");
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(app.SecretKey));
         var expected = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(appId + "\n" + timestamp + "\n" + body))).ToLowerInvariant();
         if (!string.Equals(expected, req.Headers["X-Signature"]?.Trim(), StringComparison.OrdinalIgnoreCase)) throw new ApiError(401, "bad signature");
 
@@ -117,14 +133,14 @@ public sealed class StandInAdServer : IDisposable
                 var region = Str(json, "region");
                 var created = new Session { Id = Guid.NewGuid().ToString("N"), AppId = appId, Region = string.IsNullOrEmpty(region) ? "US" : region };
                 lock (_gate) { _bySession[created.Id] = created; Renew(created); }
-                return SessionData(created);
+                return SessionData(created, app);
             case "token/refresh":
                 lock (_gate)
                 {
                     if (!_bySession.TryGetValue(Str(json, "sessionId") ?? "", out var s) || s.RefreshToken != Str(json, "refreshToken") || s.AppId != appId)
                         throw new ApiError(403, "unknown refresh token");
                     Renew(s);
-                    return SessionData(s);
+                    return SessionData(s, app);
                 }
             case "cmp/accept": case "cmp/decline":
                 Record(route, json);
@@ -188,10 +204,10 @@ public sealed class StandInAdServer : IDisposable
         _byToken[s.Token] = s;
     }
 
-    private static JsonObject SessionData(Session s) => new()
+    private static JsonObject SessionData(Session s, App app) => new()
     {
         ["token"] = s.Token, ["refreshToken"] = s.RefreshToken, ["sessionId"] = s.Id,
-        ["region"] = s.Region, ["adClosable"] = true, ["adRotationInterval"] = 30,
+        ["region"] = s.Region, ["adClosable"] = app.AdClosable, ["adRotationInterval"] = app.AdRotationInterval,
     };
 
     private JsonNode Absolutize(JsonNode ad)
@@ -205,7 +221,7 @@ public sealed class StandInAdServer : IDisposable
 
     private void Record(string route, JsonElement body)
     {
-        lock (Reports) Reports.Add((route, body));
+        lock (_gate) _reports.Add((route, body));
     }
 
     private static string Str(JsonElement obj, string name) =>

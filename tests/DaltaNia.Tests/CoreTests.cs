@@ -62,9 +62,12 @@ public sealed class CoreTests
     [Fact]
     public async Task Cache_DownloadsOnce_ThenHandsBackTheLocalFile()
     {
+        // A server of its own: its address, and so the cache key, is new.
         var server = StandInAdServer.Start();
-        var uri = new Uri(server.BaseAddress + "/media/cache-test-" + Guid.NewGuid().ToString("N") + ".mp4");
+        var uri = new Uri(server.BaseAddress + "/media/reward.mp4");
         var first = await FileCache.Instance.GetFromCacheAsync(uri, "CoreTests");
+        // Media that the server does not list is not found.
+        var missing = await FileCache.Instance.GetFromCacheAsync(new Uri(server.BaseAddress + "/media/other.mp4"), "CoreTests");
         server.Dispose();
 
         // The server is gone, so only the stored copy can answer.
@@ -72,8 +75,6 @@ public sealed class CoreTests
         Assert.NotNull(first);
         Assert.Equal(first.Path, second?.Path);
         Assert.StartsWith("stand-in video bytes", File.ReadAllText(second.Path));
-
-        var missing = await FileCache.Instance.GetFromCacheAsync(new Uri(uri + "-other"), "CoreTests");
         Assert.Null(missing);
     }
 

@@ -31,7 +31,7 @@ public sealed class ServerFixture : IDisposable
 
     /// <summary>The bodies of the reports the server recorded on the route that mention the text.</summary>
     public List<string> Reported(string route, string text) =>
-        Server.Reports.ToList().Where(r => r.Route == route && r.Body.ToString().Contains(text)).Select(r => r.Body.ToString()).ToList();
+        Server.Reports.Where(r => r.Route == route && r.Body.ToString().Contains(text)).Select(r => r.Body.ToString()).ToList();
 
     public void Dispose() => Server.Dispose();
 }

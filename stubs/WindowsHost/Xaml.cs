@@ -1,7 +1,11 @@
 // Stand-in of the Windows host for building and testing off Windows: Windows.UI.Xaml elements as
-// plain objects (properties hold values, events can be raised); no rendering, layout or binding.
+// plain objects (properties hold values, events can be raised; Loaded and Unloaded come as an
+// element joins or leaves the live tree, which is what Window.Current.Content or an open Popup
+// reaches); no rendering, layout or binding.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading;
 using Windows.Foundation;
 using Windows.UI.Core;
@@ -77,8 +81,35 @@ namespace Windows.UI.Xaml
         public event RoutedEventHandler Unloaded;
         public event SizeChangedEventHandler SizeChanged;
         public void UpdateLayout() { }
-        public void RaiseLoaded() => Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-        public void RaiseUnloaded() => Unloaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Set while the element is in the live tree.</summary>
+        internal bool IsLive { get; private set; }
+        internal virtual IEnumerable<object> VisualChildren => Enumerable.Empty<object>();
+
+        /// <summary>Raises Loaded or Unloaded on the element, then on everything below it.</summary>
+        internal void SetLive(bool live)
+        {
+            if (IsLive == live) return;
+            IsLive = live;
+            (live ? Loaded : Unloaded)?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            foreach (var child in VisualChildren.OfType<FrameworkElement>().ToList()) child.SetLive(IsLive);
+        }
+
+        /// <summary>Makes this element the parent of the new child in place of the old one.</summary>
+        internal void Replace(object old, object value, bool live)
+        {
+            if (ReferenceEquals(old, value)) return;
+            if (old is FrameworkElement oldElement && oldElement.Parent == this)
+            {
+                oldElement.Parent = null;
+                oldElement.SetLive(false);
+            }
+            if (value is FrameworkElement element)
+            {
+                element.Parent = this;
+                element.SetLive(live);
+            }
+        }
         /// <summary>Sets ActualWidth/ActualHeight and raises SizeChanged.</summary>
         public void RaiseSizeChanged(Size newSize)
         {
@@ -135,9 +166,19 @@ namespace Windows.UI.Xaml
 
     public sealed class Window
     {
+        private UIElement _content;
         public static Window Current { get; } = new Window();
         public Rect Bounds { get; set; } = new Rect(0, 0, 1280, 720);
-        public UIElement Content { get; set; }
+        public UIElement Content
+        {
+            get => _content;
+            set
+            {
+                (_content as FrameworkElement)?.SetLive(false);
+                _content = value;
+                (value as FrameworkElement)?.SetLive(true);
+            }
+        }
         public CoreWindow CoreWindow => CoreWindow.GetForCurrentThread();
         public CoreDispatcher Dispatcher => CoreWindow.Dispatcher;
         public event WindowSizeChangedEventHandler SizeChanged;
@@ -180,21 +221,19 @@ namespace Windows.UI.Xaml.Media
 {
     using global::System.Collections.Generic;
     using Windows.UI.Xaml.Controls;
+    using Windows.UI.Xaml.Controls.Primitives;
 
     /// <summary>Children are a panel's Children, or the single Content of a content or user control.</summary>
     public static class VisualTreeHelper
     {
-        private static IList<object> Children(DependencyObject reference) => reference switch
-        {
-            Panel panel => new List<object>(panel.Children),
-            ContentControl content when content.Content != null => new List<object> { content.Content },
-            UserControl user when user.Content != null => new List<object> { user.Content },
-            _ => new List<object>()
-        };
+        private static IList<object> Children(DependencyObject reference) =>
+            (reference as FrameworkElement)?.VisualChildren.ToList() ?? new List<object>();
 
         public static int GetChildrenCount(DependencyObject reference) => Children(reference).Count;
 
         public static DependencyObject GetChild(DependencyObject reference, int childIndex) => Children(reference)[childIndex] as DependencyObject;
+
+        public static IReadOnlyList<Popup> GetOpenPopups(Window window) => Popup.Open.ToList();
     }
 }
 
@@ -261,21 +300,46 @@ namespace Windows.UI.Xaml.Controls
             get => _content;
             set
             {
-                if (_content is FrameworkElement old && old.Parent == this) old.Parent = null;
+                var old = _content;
                 _content = value;
-                if (value is FrameworkElement fe) fe.Parent = this;
+                Replace(old, value, IsLive);
             }
         }
+        internal override IEnumerable<object> VisualChildren => _content == null ? base.VisualChildren : new[] { _content };
     }
 
     public class UserControl : Control
     {
-        public UIElement Content { get; set; }
+        private UIElement _content;
+        public UIElement Content
+        {
+            get => _content;
+            set
+            {
+                var old = _content;
+                _content = value;
+                Replace(old, value, IsLive);
+            }
+        }
+        internal override IEnumerable<object> VisualChildren => _content == null ? base.VisualChildren : new[] { _content };
+    }
+
+    /// <summary>A panel's children: each one added or removed joins or leaves the panel's tree.</summary>
+    public sealed class UIElementCollection : Collection<UIElement>
+    {
+        private readonly Panel _owner;
+        internal UIElementCollection(Panel owner) { _owner = owner; }
+        protected override void InsertItem(int index, UIElement item) { base.InsertItem(index, item); _owner.Replace(null, item, _owner.IsLive); }
+        protected override void SetItem(int index, UIElement item) { var old = this[index]; base.SetItem(index, item); _owner.Replace(old, item, _owner.IsLive); }
+        protected override void RemoveItem(int index) { var old = this[index]; base.RemoveItem(index); _owner.Replace(old, null, false); }
+        protected override void ClearItems() { var old = this.ToList(); base.ClearItems(); foreach (var item in old) _owner.Replace(item, null, false); }
     }
 
     public class Panel : FrameworkElement
     {
-        public IList<UIElement> Children { get; } = new List<UIElement>();
+        public Panel() { Children = new UIElementCollection(this); }
+        public UIElementCollection Children { get; }
+        internal override IEnumerable<object> VisualChildren => Children;
     }
 
     public class Grid : Panel { }
@@ -340,10 +404,22 @@ namespace Windows.UI.Xaml.Controls
 
 namespace Windows.UI.Xaml.Controls.Primitives
 {
+    /// <summary>The child is in the live tree while the popup is open, wherever the popup is.</summary>
     public sealed class Popup : FrameworkElement
     {
+        internal static readonly List<Popup> Open = new List<Popup>();
         private bool _isOpen;
-        public UIElement Child { get; set; }
+        private UIElement _child;
+        public UIElement Child
+        {
+            get => _child;
+            set
+            {
+                var old = _child;
+                _child = value;
+                Replace(old, value, _isOpen);
+            }
+        }
         public bool IsOpen
         {
             get => _isOpen;
@@ -351,6 +427,8 @@ namespace Windows.UI.Xaml.Controls.Primitives
             {
                 if (_isOpen == value) return;
                 _isOpen = value;
+                if (value) Open.Add(this); else Open.Remove(this);
+                (_child as FrameworkElement)?.SetLive(value);
                 (value ? Opened : Closed)?.Invoke(this, null);
             }
         }

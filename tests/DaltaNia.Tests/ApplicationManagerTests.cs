@@ -1,7 +1,13 @@
 using System.Reflection;
+using System.Text.Json;
+using DaltaNia.Bridge;
+using DaltaNia.Controls.Cmp;
 using DaltaNia.Models;
+using Microsoft.UI.Xaml.Controls;
 using Windows.Storage;
 using Windows.System.Threading;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Media;
 using Xunit;
 
 namespace DaltaNia.Tests;
@@ -75,8 +81,25 @@ public sealed class ApplicationManagerTests
         Assert.True(ApplicationManager2.IsCmpConstentExpired());
     }
 
+    /// <summary>The web views of the consent pages in the open popups.</summary>
+    private static List<WebView2> OpenCmpPageWebViews()
+    {
+        static T Find<T>(DependencyObject e) where T : class => e as T ?? Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(e))
+            .Select(i => Find<T>(VisualTreeHelper.GetChild(e, i))).FirstOrDefault(found => found != null);
+        return VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => Find<CmpPage>(p.Child)).Where(p => p != null).Select(Find<WebView2>).ToList();
+    }
+
+    /// <summary>Sends a consent command as the page's script does, through the MGADSDK object it was given.</summary>
+    private static async Task SendFromCmpPage(string type, string payload)
+    {
+        WebView2 webView = null;
+        Assert.True(await Wait.Until(() => (webView = OpenCmpPageWebViews().SingleOrDefault())?.CoreWebView2?.HostObjects.ContainsKey("MGADSDK") == true));
+        var bridge = (AdHostBridge)webView.CoreWebView2.HostObjects["MGADSDK"];
+        bridge.MgExchange("CMP", JsonSerializer.Serialize(new { type, payload }));
+    }
+
     [Fact]
-    public void OpenCmp_OpensOnlyAfterExpiry_AcceptAndDeclineWriteTheNewExpiry() => UiThread.Run(async () =>
+    public void OpenCmp_OpensOnlyAfterExpiry_PageAcceptAndDeclineReportAndWriteTheNewExpiry() => UiThread.Run(async () =>
     {
         long Stored() => (long)ApplicationData.Current.LocalSettings.Values["CmpExpiredTs"];
         var now = DateTimeOffset.UtcNow;
@@ -87,21 +110,23 @@ public sealed class ApplicationManagerTests
 
         ApplicationManager2.UpdateCmpConstentExpiredTime(now.AddSeconds(-1).ToUnixTimeSeconds());
         var open = ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret).AsTask();
-        await Task.Delay(50);
-        Assert.False(open.IsCompleted);
-        // The consent page hands the user's choice on, as its bridge handler does.
-        ApplicationManager2.AcceptConsent("{\"consentStatus\":\"accepted\"}");
+        const string accept = "{\"consentStatus\":\"accepted-by-page\",\"consentPermissions\":{\"necessary\":true,\"marketing\":false}}";
+        await SendFromCmpPage("CMPConsentAccept", accept);
         var accepted = await open.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(accepted.ReturnValue);
-        Assert.Equal("{\"consentStatus\":\"accepted\"}", ((CmpResult)accepted.Tag).Payload);
+        Assert.True(((CmpResult)accepted.Tag).Success);
+        Assert.Equal(accept, ((CmpResult)accepted.Tag).Payload);
         Assert.True(Stored() >= now.AddDays(30).ToUnixTimeSeconds());
+        Assert.Single(_fixture.Reported("cmp/accept", "accepted-by-page"));
+        Assert.Empty(OpenCmpPageWebViews());
 
         ApplicationManager2.UpdateCmpConstentExpiredTime(now.AddSeconds(-1).ToUnixTimeSeconds());
         open = ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret).AsTask();
-        await Task.Delay(50);
-        ApplicationManager2.DeclineConstent("{}");
-        await open.WaitAsync(TimeSpan.FromSeconds(5));
+        await SendFromCmpPage("CMPConsentDecline", "{\"consentStatus\":\"declined-by-page\"}");
+        var declined = await open.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("{\"consentStatus\":\"declined-by-page\"}", ((CmpResult)declined.Tag).Payload);
         Assert.InRange(Stored(), now.AddMonths(6).ToUnixTimeSeconds(), now.AddMonths(6).AddMinutes(1).ToUnixTimeSeconds());
+        Assert.Single(_fixture.Reported("cmp/decline", "declined-by-page"));
     });
 
     [Fact]

@@ -32,8 +32,6 @@ public sealed class H5AndBridgeTests
             H5GameManager.Start("https://game.example/play");
             var loader = Assert.IsType<H5Loader>(Assert.Single(root.Children));
             var webView = Assert.IsType<WebView2>(loader.Content);
-            // The markup hooks the web view's Loaded to the view model; the host raises it.
-            loader.Vm.OnWebViewControlLoaded(webView, null);
 
             Assert.True(await Wait.Until(() => completed.Count == 1));
             Assert.Equal(1, completed[0]);

@@ -1,6 +1,8 @@
 using DaltaNia.Controls.Advertising;
 using DaltaNia.Models;
 using DaltaNia.Utilities;
+using Windows.UI.Popups;
+using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Xunit;
 
@@ -17,21 +19,40 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
 
     public Task DisposeAsync() => Task.CompletedTask;
 
-    /// <summary>The display items the control's view model has loaded.</summary>
-    private static List<AdvertisementDisplayItem> Items(string unitId, AdType adType)
+    /// <summary>The display items the ad control's view model shows; null for any other control.</summary>
+    private static List<AdvertisementDisplayItem> Items(UserControl control) => (control switch
     {
-        UserControl control = AdControlFactory.CreateAdControl(unitId, (AdFormat)adType, null, null, null, null, null);
-        IEnumerable<AdvertisementDisplayItem> items = control switch
+        FullScreenAdControl c => c.Vm.AdList,
+        InterstitialAdControl c => c.Vm.AdList,
+        BannerAdControl c => c.Vm.BannerAdList,
+        // A couplet has loaded once both its sides have.
+        CoupletAdControl c => c.Vm.LeftAdList.Zip(c.Vm.RightAdList).SelectMany(p => new[] { p.First, p.Second }),
+        RewardAdControl c => c.Vm.AdList,
+        CustomAdControl c => c.Vm.AdList,
+        _ => null,
+    })?.ToList();
+
+    /// <summary>The ad control on screen, in an open popup or in the calling app's container, once its ad has loaded.</summary>
+    private static async Task<T> Shown<T>(Panel container = null) where T : UserControl
+    {
+        T control = null;
+        Assert.True(await Wait.Until(() => (control = Screen.InPopups<T>().Concat(Screen.Below(container).OfType<T>()).FirstOrDefault()) != null
+            && Items(control).Any(i => i.Ad?.ResourceId != null)), "no ad on screen");
+        return control;
+    }
+
+    /// <summary>What the ad's close button calls: both sides' for the couplet; the reward ad asks first and the user confirms.</summary>
+    private static void UserClose(UserControl control)
+    {
+        switch (control)
         {
-            FullScreenAdControl c => c.Vm.AdList,
-            InterstitialAdControl c => c.Vm.AdList,
-            BannerAdControl c => c.Vm.BannerAdList,
-            CoupletAdControl c => c.Vm.LeftAdList.Concat(c.Vm.RightAdList),
-            RewardAdControl c => c.Vm.AdList,
-            CustomAdControl c => c.Vm.AdList,
-            _ => Enumerable.Empty<AdvertisementDisplayItem>(),
-        };
-        return items.ToList();
+            case FullScreenAdControl c: c.Vm.ManuallyClose(); break;
+            case InterstitialAdControl c: c.Vm.ManuallyClose(); break;
+            case BannerAdControl c: c.Vm.ManuallyClose(); break;
+            case CoupletAdControl c: c.Vm.LeftClose(); c.Vm.RightClose(); break;
+            case RewardAdControl c: MessageDialog.ChosenCommandIndex = 1; c.Vm.ManullyClose(); break;
+            case CustomAdControl c: c.Vm.ManuallyClose(); break;
+        }
     }
 
     [Theory]
@@ -41,34 +62,78 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
     [InlineData("couplet-unit", AdType.Couplet)]
     [InlineData("reward-unit", AdType.Reward)]
     [InlineData("custom-unit", AdType.Custom)]
-    public void ShowAd_BuildsTheFormatsControlAndLoadsTheAd_CloseAdEndsIt(string unitId, AdType adType) => UiThread.Run(async () =>
+    public void ShowAd_UserCloseSucceeds_CloseAdFails_InputFollowsTheAd(string unitId, AdType adType) => UiThread.Run(async () =>
     {
-        var opened = 0;
+        var input = new List<bool>();
         AdCloseEventArgs closed = null;
-        EventHandler<AdOpenEventArgs> onOpen = (s, e) => opened++;
+        EventHandler<OpenCloseArgs> onInput = (s, e) => input.Add(e.IsOpen);
         EventHandler<AdCloseEventArgs> onClose = (s, e) => closed = e;
-        AdvertisingManager.OpenAdEvent += onOpen;
+        ApplicationManager.UnitySetInputEvent += onInput;
         AdvertisingManager.CloseAdEvent += onClose;
         try
         {
-            // A custom ad is placed in the calling app's own container.
+            // A custom ad is placed in the calling app's own container; the others open a popup.
             var container = new Grid();
+            Window.Current.Content = container;
             var options = adType == AdType.Custom ? new CustomAdSettings { MediaType = "Custom", Container = container } : null;
-            var show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();
-            Assert.True(await Wait.Until(() => opened == 1));
-            Assert.Equal(adType == AdType.Custom ? 1 : 0, container.Children.Count);
-            Assert.True(await Wait.Until(() => Items(unitId, adType).Any(i => i.Ad?.ResourceId != null)), "the view model loaded no ad");
 
+            var show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();
+            UserClose(await Shown<UserControl>(container));
+            Assert.True((await show.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+            Assert.Empty(container.Children);
+
+            show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();
+            await Shown<UserControl>(container);
             AdvertisingManager.CloseAd(unitId);
-            var result = await show.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.NotNull(result);
+            Assert.False((await show.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
             Assert.Equal(unitId, closed?.UnitId);
+            Assert.Equal(new[] { true, false, true, false }, input);
             Assert.True(await Wait.Until(() => _fixture.Reported("push/close", unitId).Count > 0), "the close was not reported");
         }
         finally
         {
-            AdvertisingManager.OpenAdEvent -= onOpen;
+            MessageDialog.ChosenCommandIndex = -1;
+            Window.Current.Content = null;
+            ApplicationManager.UnitySetInputEvent -= onInput;
             AdvertisingManager.CloseAdEvent -= onClose;
+        }
+    });
+
+    [Fact]
+    public void RewardAd_CountdownEndEarnsTheReward_EarlyCloseAsksFirst() => UiThread.Run(async () =>
+    {
+        const string unitId = "reward-unit";
+        var options = new RewardAdSettings { MediaType = "video", Comment = "level-3" };
+        // The host's media pipeline opens the video and tells its length.
+        static void OpenMedia(RewardAdControl c, double seconds) => c.Vm.AdList.Single().MediaSource.RaiseOpenOperationCompleted(TimeSpan.FromSeconds(seconds));
+        try
+        {
+            var show = AdvertisingManager.ShowAd(unitId, AdType.Reward, options).AsTask();
+            var control = await Shown<RewardAdControl>();
+            OpenMedia(control, 1);
+            Assert.True(await Wait.Until(() => control.Vm.IsCompleted), "the countdown did not end");
+            control.Vm.ManullyClose();
+            var earned = (RewardAdCompleteState)(await show.WaitAsync(TimeSpan.FromSeconds(5))).Tag;
+            Assert.True(earned.IsCompleted);
+            Assert.Equal("w-reward-1", earned.RewardId);
+            Assert.Equal("level-3", earned.Comment);
+            Assert.True(await Wait.Until(() => _fixture.Reported("events", unitId).Any(b => b.Contains("completed"))), "the reward was not reported");
+
+            show = AdvertisingManager.ShowAd(unitId, AdType.Reward, options).AsTask();
+            control = await Shown<RewardAdControl>();
+            OpenMedia(control, 30);
+            // The user closes early, is warned and keeps watching; then closes again and confirms.
+            MessageDialog.ChosenCommandIndex = 0;
+            control.Vm.ManullyClose();
+            Assert.False(show.IsCompleted);
+            MessageDialog.ChosenCommandIndex = 1;
+            control.Vm.ManullyClose();
+            var early = (RewardAdCompleteState)(await show.WaitAsync(TimeSpan.FromSeconds(5))).Tag;
+            Assert.False(early.IsCompleted);
+        }
+        finally
+        {
+            MessageDialog.ChosenCommandIndex = -1;
         }
     });
 
@@ -83,7 +148,7 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         var preload = await AdvertisingManager.PreloadAd(unitId, AdType.Interstitial);
         Assert.True(preload.ReturnValue, preload.Message);
         var show = AdvertisingManager.ShowPreloadAd(unitId, AdType.Interstitial).AsTask();
-        Assert.True(await Wait.Until(() => Items(unitId, AdType.Interstitial).Any(i => i.Ad?.ResourceId == "r-inter-1")));
+        Assert.Equal("r-inter-1", Items(await Shown<InterstitialAdControl>()).Single().Ad.ResourceId);
         Assert.False(AdPreloader.TryConsumeContext(unitId, out _));
         AdvertisingManager.CloseAd(unitId);
         await show.WaitAsync(TimeSpan.FromSeconds(5));
@@ -99,8 +164,8 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         try
         {
             var show = AdvertisingManager.ShowAd(unitId, AdType.FullScreen).AsTask();
-            Assert.True(await Wait.Until(() => Items(unitId, AdType.FullScreen).Any(i => i.Ad != null)));
-            await Items(unitId, AdType.FullScreen).First(i => i.Ad != null).ClickAdAsync();
+            // The user taps the ad.
+            await Items(await Shown<FullScreenAdControl>()).First(i => i.Ad != null).ClickAdAsync();
 
             Assert.Equal(unitId, clicked?.UnitId);
             Assert.Equal("r-full-1", clicked.ResourceId);

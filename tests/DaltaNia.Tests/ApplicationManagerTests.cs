@@ -82,12 +82,8 @@ public sealed class ApplicationManagerTests
     }
 
     /// <summary>The web views of the consent pages in the open popups.</summary>
-    private static List<WebView2> OpenCmpPageWebViews()
-    {
-        static T Find<T>(DependencyObject e) where T : class => e as T ?? Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(e))
-            .Select(i => Find<T>(VisualTreeHelper.GetChild(e, i))).FirstOrDefault(found => found != null);
-        return VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => Find<CmpPage>(p.Child)).Where(p => p != null).Select(Find<WebView2>).ToList();
-    }
+    private static List<WebView2> OpenCmpPageWebViews() =>
+        Screen.InPopups<CmpPage>().SelectMany(Screen.Below).OfType<WebView2>().ToList();
 
     /// <summary>Sends a consent command as the page's script does, through the MGADSDK object it was given.</summary>
     private static async Task SendFromCmpPage(string type, string payload)
@@ -127,26 +123,5 @@ public sealed class ApplicationManagerTests
         Assert.Equal("{\"consentStatus\":\"declined-by-page\"}", ((CmpResult)declined.Tag).Payload);
         Assert.InRange(Stored(), now.AddMonths(6).ToUnixTimeSeconds(), now.AddMonths(6).AddMinutes(1).ToUnixTimeSeconds());
         Assert.Single(_fixture.Reported("cmp/decline", "declined-by-page"));
-    });
-
-    [Fact]
-    public void UnitySetInputEvent_OpensWithTheAdAndClosesWithIt() => UiThread.Run(async () =>
-    {
-        await _fixture.InitializeAsync();
-        var seen = new List<bool>();
-        EventHandler<OpenCloseArgs> onInput = (s, e) => seen.Add(e.IsOpen);
-        ApplicationManager.UnitySetInputEvent += onInput;
-        try
-        {
-            var show = AdvertisingManager.ShowAd("couplet-unit", AdType.Couplet).AsTask();
-            Assert.True(await Wait.Until(() => seen.Count == 1));
-            AdvertisingManager.CloseAd("couplet-unit");
-            await show.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.Equal(new[] { true, false }, seen);
-        }
-        finally
-        {
-            ApplicationManager.UnitySetInputEvent -= onInput;
-        }
     });
 }

@@ -116,8 +116,8 @@ public sealed class ApplicationManagerTests
         Assert.Single(_fixture.Reported("cmp/accept", "accepted-by-page"));
         Assert.Empty(OpenCmpPageWebViews());
 
-        ApplicationManager2.UpdateCmpConstentExpiredTime(now.AddSeconds(-1).ToUnixTimeSeconds());
-        open = ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret).AsTask();
+        // The consent is still valid: only the caller's IgnoreExpiredCheck opens the page again.
+        open = ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret, new DefaultCmpSettingOptions { IgnoreExpiredCheck = true }).AsTask();
         await SendFromCmpPage("CMPConsentDecline", "{\"consentStatus\":\"declined-by-page\"}");
         var declined = await open.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal("{\"consentStatus\":\"declined-by-page\"}", ((CmpResult)declined.Tag).Payload);

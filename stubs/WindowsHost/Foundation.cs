@@ -29,7 +29,6 @@ namespace Windows.Foundation
         public void Dispose() { }
     }
 
-    public struct Point { public double X, Y; public Point(double x, double y) { X = x; Y = y; } }
     public struct Size
     {
         public double Width { get; set; }
@@ -42,11 +41,8 @@ namespace Windows.Foundation
     }
     public struct Rect
     {
-        public double X { get; set; }
-        public double Y { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public Rect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
     }
 }
 

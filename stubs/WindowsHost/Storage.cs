@@ -12,49 +12,25 @@ using Windows.Foundation;
 
 namespace Windows.Storage
 {
-    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
-
-    public interface IStorageItem { string Name { get; } string Path { get; } }
-
-    public sealed class StorageFile : IStorageItem
+    public sealed class StorageFile
     {
         public string Path { get; }
-        public string Name => IOPath.GetFileName(Path);
         internal StorageFile(string path) { Path = path; }
         public static IAsyncOperation<StorageFile> GetFileFromPathAsync(string path)
             => Task.FromResult(File.Exists(path) ? new StorageFile(path) : throw new FileNotFoundException(path)).AsAsyncOperation();
-        public IAsyncAction DeleteAsync() { File.Delete(Path); return Task.CompletedTask.AsAsyncAction(); }
     }
 
-    public sealed class StorageFolder : IStorageItem
+    public sealed class StorageFolder
     {
         public string Path { get; }
-        public string Name => IOPath.GetFileName(Path);
         internal StorageFolder(string path) { Directory.CreateDirectory(path); Path = path; }
         public IAsyncOperation<StorageFile> GetFileAsync(string name)
             => StorageFile.GetFileFromPathAsync(IOPath.Combine(Path, name));
-        public IAsyncOperation<StorageFile> CreateFileAsync(string name, CreationCollisionOption option = CreationCollisionOption.FailIfExists)
-        {
-            var path = IOPath.Combine(Path, name);
-            if (!File.Exists(path) || option == CreationCollisionOption.ReplaceExisting) File.WriteAllBytes(path, Array.Empty<byte>());
-            else if (option == CreationCollisionOption.FailIfExists) throw new IOException("File exists: " + path);
-            return Task.FromResult(new StorageFile(path)).AsAsyncOperation();
-        }
-        public IAsyncOperation<StorageFolder> CreateFolderAsync(string name, CreationCollisionOption option = CreationCollisionOption.FailIfExists)
-            => Task.FromResult(new StorageFolder(IOPath.Combine(Path, name))).AsAsyncOperation();
-        public IAsyncOperation<IStorageItem> TryGetItemAsync(string name)
-        {
-            var path = IOPath.Combine(Path, name);
-            IStorageItem item = File.Exists(path) ? new StorageFile(path) : Directory.Exists(path) ? new StorageFolder(path) : null;
-            return Task.FromResult(item).AsAsyncOperation();
-        }
     }
 
     public static class FileIO
     {
         public static IAsyncOperation<string> ReadTextAsync(StorageFile file) => File.ReadAllTextAsync(file.Path).AsAsyncOperation();
-        public static IAsyncAction WriteTextAsync(StorageFile file, string contents) => File.WriteAllTextAsync(file.Path, contents).AsAsyncAction();
-        public static IAsyncAction WriteBytesAsync(StorageFile file, byte[] buffer) => File.WriteAllBytesAsync(file.Path, buffer).AsAsyncAction();
     }
 
     public sealed class ApplicationDataContainer
@@ -75,30 +51,27 @@ namespace Windows.ApplicationModel
     using Windows.Storage;
     using Windows.System;
 
-    public sealed class PackageId { public ProcessorArchitecture Architecture { get; set; } = ProcessorArchitecture.X64; }
+    public sealed class PackageId { public ProcessorArchitecture Architecture { get; } = ProcessorArchitecture.X64; }
 
     public sealed class Package
     {
         public static Package Current { get; } = new Package();
         public PackageId Id { get; } = new PackageId();
-        public StorageFolder InstalledLocation { get; set; } = new StorageFolder(AppContext.BaseDirectory);
+        public StorageFolder InstalledLocation { get; } = new StorageFolder(AppContext.BaseDirectory);
     }
 }
 
 namespace Windows.ApplicationModel.Activation
 {
-    public enum ActivationKind { Launch = 0, ToastNotification = 1010 }
-    public interface IActivatedEventArgs { ActivationKind Kind { get; } }
+    public interface IActivatedEventArgs { }
 
     public sealed class LaunchActivatedEventArgs : IActivatedEventArgs
     {
-        public ActivationKind Kind => ActivationKind.Launch;
-        public string Arguments { get; set; }
+        public string Arguments { get; }
     }
 
     public sealed class ToastNotificationActivatedEventArgs : IActivatedEventArgs
     {
-        public ActivationKind Kind => ActivationKind.ToastNotification;
         public string Argument { get; set; }
     }
 }

@@ -60,10 +60,10 @@ namespace Windows.UI.Core
                 {
                     callback(state);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // As on Windows: the app's UnhandledException handlers may mark it handled.
-                    var args = new Windows.UI.Xaml.UnhandledExceptionEventArgs { Exception = e, Message = e.Message };
+                    var args = new Windows.UI.Xaml.UnhandledExceptionEventArgs();
                     Windows.UI.Xaml.Application.Current.RaiseUnhandledException(args);
                     if (!args.Handled) throw;
                 }

@@ -20,14 +20,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Deferral : IDisposable
     {
-        public void Complete() { }
         public void Dispose() { }
     }
 
     public sealed class CoreWebView2NavigationStartingEventArgs
     {
         public string Uri { get; set; }
-        public bool Cancel { get; set; }
     }
 
     public sealed class CoreWebView2NavigationCompletedEventArgs
@@ -49,34 +47,22 @@ namespace Microsoft.Web.WebView2.Core
         public string Source { get; private set; }
         /// <summary>Objects added with AddHostObjectToScript, by name.</summary>
         public Dictionary<string, object> HostObjects { get; } = new Dictionary<string, object>();
-        public event TypedEventHandler<CoreWebView2, CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event TypedEventHandler<CoreWebView2, CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event TypedEventHandler<CoreWebView2, CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
 
         public void AddHostObjectToScript(string name, object rawObject) => HostObjects[name] = rawObject;
         public void RemoveHostObjectFromScript(string name) => HostObjects.Remove(name);
         public IAsyncOperation<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null").AsAsyncOperation();
-        public void Stop() { }
         public void Reload() { if (Source != null) Navigate(Source); }
 
         public void Navigate(string uri)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
-            NavigationStarting?.Invoke(this, starting);
             Owner?.OnNavigationStarting(starting);
-            if (starting.Cancel) return;
             Source = uri;
             var completed = new CoreWebView2NavigationCompletedEventArgs();
             NavigationCompleted?.Invoke(this, completed);
             Owner?.OnNavigationCompleted(completed);
-        }
-
-        /// <summary>Acts as a page opening a new window.</summary>
-        public CoreWebView2NewWindowRequestedEventArgs RaiseNewWindowRequested(string uri)
-        {
-            var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri };
-            NewWindowRequested?.Invoke(this, args);
-            return args;
         }
     }
 }

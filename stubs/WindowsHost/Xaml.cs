@@ -21,13 +21,11 @@ namespace Windows.UI.Xaml
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
     public delegate void WindowSizeChangedEventHandler(object sender, WindowSizeChangedEventArgs e);
 
-    public class RoutedEventArgs : EventArgs { public object OriginalSource { get; set; } }
-    public sealed class SizeChangedEventArgs : RoutedEventArgs { public Size NewSize { get; set; } public Size PreviousSize { get; set; } }
+    public class RoutedEventArgs : EventArgs { }
+    public sealed class SizeChangedEventArgs : RoutedEventArgs { public Size NewSize { get; } public Size PreviousSize { get; } }
 
     public sealed class DependencyPropertyChangedEventArgs
     {
-        public DependencyProperty Property { get; internal set; }
-        public object OldValue { get; internal set; }
         public object NewValue { get; internal set; }
     }
 
@@ -41,41 +39,33 @@ namespace Windows.UI.Xaml
     public sealed class DependencyProperty
     {
         internal PropertyMetadata Metadata;
-        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata) => new DependencyProperty { Metadata = typeMetadata };
         public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata) => new DependencyProperty { Metadata = defaultMetadata };
     }
 
     public class DependencyObject
     {
         private readonly Dictionary<DependencyProperty, object> _values = new Dictionary<DependencyProperty, object>();
-        public CoreDispatcher Dispatcher => CoreWindow.GetForCurrentThread().Dispatcher;
         public object GetValue(DependencyProperty dp) => _values.TryGetValue(dp, out var v) ? v : dp.Metadata?.DefaultValue;
         public void SetValue(DependencyProperty dp, object value)
         {
             var old = GetValue(dp);
             _values[dp] = value;
             if (!Equals(old, value))
-                dp.Metadata?.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs { Property = dp, OldValue = old, NewValue = value });
+                dp.Metadata?.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs { NewValue = value });
         }
     }
 
-    public class UIElement : DependencyObject
-    {
-        public Visibility Visibility { get; set; }
-        public double Opacity { get; set; } = 1;
-    }
+    public class UIElement : DependencyObject { }
 
     public class FrameworkElement : UIElement
     {
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
-        public double ActualWidth { get; set; }
-        public double ActualHeight { get; set; }
+        public double ActualWidth { get; }
+        public double ActualHeight { get; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
-        public object DataContext { get; set; }
         public object Tag { get; set; }
-        public string Name { get; set; }
         public DependencyObject Parent { get; internal set; }
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
@@ -91,7 +81,7 @@ namespace Windows.UI.Xaml
         {
             if (IsLive == live) return;
             IsLive = live;
-            (live ? Loaded : Unloaded)?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            (live ? Loaded : Unloaded)?.Invoke(this, new RoutedEventArgs());
             foreach (var child in VisualChildren.OfType<FrameworkElement>().ToList()) child.SetLive(IsLive);
         }
 
@@ -110,13 +100,6 @@ namespace Windows.UI.Xaml
                 element.SetLive(live);
             }
         }
-        /// <summary>Sets ActualWidth/ActualHeight and raises SizeChanged.</summary>
-        public void RaiseSizeChanged(Size newSize)
-        {
-            var old = new Size(ActualWidth, ActualHeight);
-            ActualWidth = newSize.Width; ActualHeight = newSize.Height;
-            SizeChanged?.Invoke(this, new SizeChangedEventArgs { OriginalSource = this, NewSize = newSize, PreviousSize = old });
-        }
     }
 
     public class DataTemplate : DependencyObject { }
@@ -124,8 +107,6 @@ namespace Windows.UI.Xaml
     public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
     public sealed class UnhandledExceptionEventArgs
     {
-        public Exception Exception { get; set; }
-        public string Message { get; set; }
         public bool Handled { get; set; }
     }
 
@@ -168,7 +149,7 @@ namespace Windows.UI.Xaml
     {
         private UIElement _content;
         public static Window Current { get; } = new Window();
-        public Rect Bounds { get; set; } = new Rect(0, 0, 1280, 720);
+        public Rect Bounds { get; } = new Rect { Width = 1280, Height = 720 };
         public UIElement Content
         {
             get => _content;
@@ -179,29 +160,21 @@ namespace Windows.UI.Xaml
                 (value as FrameworkElement)?.SetLive(true);
             }
         }
-        public CoreWindow CoreWindow => CoreWindow.GetForCurrentThread();
-        public CoreDispatcher Dispatcher => CoreWindow.Dispatcher;
+        public CoreDispatcher Dispatcher => CoreWindow.GetForCurrentThread().Dispatcher;
         public event WindowSizeChangedEventHandler SizeChanged;
-        /// <summary>Sets Bounds and raises SizeChanged.</summary>
-        public void RaiseSizeChanged(Size size)
-        {
-            Bounds = new Rect(Bounds.X, Bounds.Y, size.Width, size.Height);
-            SizeChanged?.Invoke(this, new WindowSizeChangedEventArgs { Size = size });
-        }
     }
 
     public class DispatcherTimer
     {
         private Timer _timer;
         public TimeSpan Interval { get; set; }
-        public bool IsEnabled => _timer != null;
         public event EventHandler<object> Tick;
         public void Start()
         {
             Stop();
             var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
             // Ticks run on the UI thread while Application.Start pumps it.
-            _timer = new Timer(_ => CoreWindow.GetForCurrentThread().Dispatcher.RunAsync(CoreDispatcherPriority.Normal,
+            _timer = new Timer(state => _ = CoreWindow.GetForCurrentThread().Dispatcher.RunAsync(CoreDispatcherPriority.Normal,
                 () => { if (_timer != null) Tick?.Invoke(this, null); }), null, period, period);
         }
         public void Stop() { Interlocked.Exchange(ref _timer, null)?.Dispose(); }
@@ -249,12 +222,6 @@ namespace Windows.UI.Xaml.Media.Imaging
 
 namespace Windows.UI.Xaml.Media.Animation
 {
-    public sealed class Storyboard : DependencyObject
-    {
-        public event EventHandler<object> Completed;
-        public void Begin() => Completed?.Invoke(this, null);
-        public void Stop() { }
-    }
     public class NavigationTransitionInfo : DependencyObject { }
     public sealed class EntranceNavigationTransitionInfo : NavigationTransitionInfo { }
 }
@@ -267,18 +234,14 @@ namespace Windows.UI.Xaml.Navigation
 
     public sealed class NavigationEventArgs
     {
-        public object Content { get; set; }
         public object Parameter { get; set; }
         public Type SourcePageType { get; set; }
         public NavigationMode NavigationMode { get; set; }
-        public NavigationTransitionInfo NavigationTransitionInfo { get; set; }
     }
 
     public sealed class NavigatingCancelEventArgs
     {
         public bool Cancel { get; set; }
-        public object Parameter { get; set; }
-        public Type SourcePageType { get; set; }
         public NavigationMode NavigationMode { get; set; }
     }
 }
@@ -352,7 +315,6 @@ namespace Windows.UI.Xaml.Controls
 
     public class Page : UserControl
     {
-        public Frame Frame { get; internal set; }
         protected internal virtual void OnNavigatedTo(NavigationEventArgs e) { }
         protected internal virtual void OnNavigatingFrom(NavigatingCancelEventArgs e) { }
         protected internal virtual void OnNavigatedFrom(NavigationEventArgs e) { }
@@ -378,15 +340,14 @@ namespace Windows.UI.Xaml.Controls
             var old = Content as Page;
             if (old != null)
             {
-                var cancel = new NavigatingCancelEventArgs { Parameter = parameter, SourcePageType = type, NavigationMode = mode };
+                var cancel = new NavigatingCancelEventArgs { NavigationMode = mode };
                 old.OnNavigatingFrom(cancel);
                 if (cancel.Cancel) return false;
             }
             var page = (Page)Activator.CreateInstance(type, true);
-            page.Frame = this;
             if (mode == NavigationMode.New && _current.type != null) _back.Push(_current);
             _current = (type, parameter);
-            var args = new NavigationEventArgs { Content = page, Parameter = parameter, SourcePageType = type, NavigationMode = mode };
+            var args = new NavigationEventArgs { Parameter = parameter, SourcePageType = type, NavigationMode = mode };
             old?.OnNavigatedFrom(args);
             Content = page;
             page.OnNavigatedTo(args);
@@ -397,8 +358,7 @@ namespace Windows.UI.Xaml.Controls
     public sealed class MediaPlayerElement : Control
     {
         public MediaSource Source { get; set; }
-        public bool AutoPlay { get; set; }
-        public MediaPlayer MediaPlayer { get; set; } = new MediaPlayer();
+        public MediaPlayer MediaPlayer { get; } = new MediaPlayer();
     }
 }
 
@@ -429,10 +389,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
                 _isOpen = value;
                 if (value) Open.Add(this); else Open.Remove(this);
                 (_child as FrameworkElement)?.SetLive(value);
-                (value ? Opened : Closed)?.Invoke(this, null);
             }
         }
-        public event EventHandler<object> Opened;
-        public event EventHandler<object> Closed;
     }
 }

@@ -127,6 +127,7 @@ public sealed class StandInAdServer : IDisposable
                     return SessionData(s);
                 }
             case "cmp/accept": case "cmp/decline":
+                if (string.IsNullOrEmpty(Str(json, "consentStatus"))) throw new ApiError(400, "consentStatus required");
                 Record(route, json);
                 return null;
         }
@@ -172,7 +173,9 @@ public sealed class StandInAdServer : IDisposable
             case "installs/report":
                 Record(route, json);
                 var reported = Str(json, "sessionId") ?? session.Id;
-                lock (_gate) _pending.RemoveAll(p => p.Session == reported);
+                var settled = json.TryGetProperty("apps", out var list) && list.ValueKind == JsonValueKind.Array
+                    ? list.EnumerateArray().Select(a => (Str(a, "productId"), Str(a, "unitId"))).ToList() : new();
+                lock (_gate) _pending.RemoveAll(p => p.Session == reported && settled.Contains((p.ProductId, p.UnitId)));
                 return null;
             default:
                 Record(route, json);

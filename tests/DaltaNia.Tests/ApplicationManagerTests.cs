@@ -38,6 +38,10 @@ public sealed class ApplicationManagerTests
         _fixture.Server.AddPendingInstall(session, "product-9", "banner-unit");
         ApplicationManager2.CheckInstallTasks();
         Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", "product-9").Count > 0));
+        // The report names each app by the keys installs/pending gave it.
+        var app = _fixture.Server.Reports.Last(r => r.Route == "installs/report" && r.Body.ToString().Contains("product-9")).Body.GetProperty("apps")[0];
+        Assert.Equal("product-9", app.GetProperty("productId").GetString());
+        Assert.Equal("banner-unit", app.GetProperty("unitId").GetString());
     }
 
     private static ThreadPoolTimer RefreshTimer() =>

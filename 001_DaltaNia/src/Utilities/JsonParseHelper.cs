@@ -1,5 +1,6 @@
 /*
- * Reads and writes the JSON of the data contracts with DataContractJsonSerializer. Neither method
+ * Reads and writes the JSON of the data contracts with DataContractJsonSerializer. A value is
+ * written as its runtime type, so an object argument keeps its DataMember names. Neither method
  * throws: a text that does not parse gives false and a default value.
  */
 using System.IO;
@@ -36,7 +37,7 @@ namespace DaltaNia.Utilities
             try
             {
                 using var stream = new MemoryStream();
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
+                new DataContractJsonSerializer(value?.GetType() ?? typeof(T)).WriteObject(stream, value);
                 json = Encoding.UTF8.GetString(stream.ToArray());
                 return true;
             }

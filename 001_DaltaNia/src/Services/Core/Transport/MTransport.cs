@@ -3,15 +3,17 @@
  * is a JSON POST that carries the app id, a timestamp and an HMAC-SHA256 signature of both and of
  * the body, made with the app's secret key, plus the access token once there is one. The answer
  * is an envelope {code, message, data}: code 0 is success and data becomes the result's Tag.
- * The base address is https://ApiConstSettings.MgHost unless the DALTANIA_API_BASE environment
- * variable names another one.
+ * The body is written through JsonParseHelper, so each key is its DataMember name; a dictionary
+ * body becomes an object of its entries. The base address is https://ApiConstSettings.MgHost
+ * unless the DALTANIA_API_BASE environment variable names another one.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Threading.Tasks;
 using DaltaNia.Services.Apis;
 using DaltaNia.Services.Core.Common;
@@ -58,6 +60,15 @@ namespace DaltaNia.Services.Core.Transport
             return Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data ?? string.Empty))).ToLowerInvariant();
         }
 
+        private static string ToJson(object value)
+        {
+            if (value is IDictionary<string, object> fields)
+            {
+                return "{" + string.Join(",", fields.Select(f => ToJson(f.Key) + ":" + ToJson(f.Value))) + "}";
+            }
+            return value != null && JsonParseHelper.Serialize(value, out var json) ? json : "null";
+        }
+
         public MTransport(string path)
         {
             Path = path;
@@ -69,7 +80,7 @@ namespace DaltaNia.Services.Core.Transport
         {
             try
             {
-                var json = JsonSerializer.Serialize(body);
+                var json = ToJson(body);
                 var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 using var request = new HttpRequestMessage(HttpMethod.Post, $"{BaseAddress}/{Path}")
                 {

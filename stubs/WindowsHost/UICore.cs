@@ -1,6 +1,6 @@
 // Stand-in of the Windows host for building and testing off Windows: core window and dispatcher
 // (runs callbacks on the UI thread that Application.Start pumps, or at once before it runs),
-// view management and media sources.
+// the app's main view, view management and media sources.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -89,6 +89,14 @@ namespace Windows.UI.Core
         /// <summary>Sets Visible and raises VisibilityChanged.</summary>
         public void RaiseVisibilityChanged(bool visible) { Visible = visible; VisibilityChanged?.Invoke(this, new VisibilityChangedEventArgs { Visible = visible }); }
     }
+}
+
+namespace Windows.ApplicationModel.Core
+{
+    using Windows.UI.Core;
+
+    public sealed class CoreApplicationView { public CoreWindow CoreWindow => CoreWindow.GetForCurrentThread(); }
+    public static class CoreApplication { public static CoreApplicationView MainView { get; } = new CoreApplicationView(); }
 }
 
 namespace Windows.Media.Core

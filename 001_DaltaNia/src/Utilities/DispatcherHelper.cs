@@ -1,10 +1,10 @@
 /*
  * Runs an action on the UI thread: at once when the caller is already on it, otherwise queued on
- * the window's dispatcher.
+ * the dispatcher of the app's main view, which any thread can reach.
  */
 using System;
+using Windows.ApplicationModel.Core;
 using Windows.UI.Core;
-using Windows.UI.Xaml;
 
 namespace DaltaNia.Utilities
 {
@@ -12,7 +12,7 @@ namespace DaltaNia.Utilities
     {
         public static async void SafeInvoke(Action action)
         {
-            var dispatcher = Window.Current?.Dispatcher;
+            var dispatcher = CoreApplication.MainView?.CoreWindow?.Dispatcher;
             if (dispatcher == null || dispatcher.HasThreadAccess)
             {
                 action();

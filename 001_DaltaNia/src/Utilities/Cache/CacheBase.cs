@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Windows.Storage;
 
@@ -35,11 +33,12 @@ namespace DaltaNia.Utilities.Cache
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     var bytes = uri.IsFile
-                        ? await File.ReadAllBytesAsync(uri.LocalPath).ConfigureAwait(false)
-                        : await Client.GetByteArrayAsync(uri).ConfigureAwait(false);
-                    await File.WriteAllBytesAsync(path, bytes).ConfigureAwait(false);
+                        ? await File.ReadAllBytesAsync(uri.LocalPath)
+                        : await Client.GetByteArrayAsync(uri);
+                    await File.WriteAllBytesAsync(path, bytes);
                 }
 
+                // The awaits resume on the caller's thread, where FromFile may build a XAML object.
                 return FromFile(await StorageFile.GetFileFromPathAsync(path));
             }
             catch
@@ -75,8 +74,7 @@ namespace DaltaNia.Utilities.Cache
 
         private static string FileName(Uri uri)
         {
-            var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uri.AbsoluteUri)));
-            return hash + Path.GetExtension(uri.AbsolutePath);
+            return uri.AbsoluteUri.Md5() + Path.GetExtension(uri.AbsolutePath);
         }
     }
 }

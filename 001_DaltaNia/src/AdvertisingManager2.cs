@@ -3,8 +3,8 @@
  * takes the unit's control from AdControlFactory, passes its show, close and click callbacks on to
  * the three events and to UnitySetInputEvent, shows it and waits until the control completes.
  * PreloadAd runs AdPreloader on a completion source and returns what it completes with. In-app web
- * pages open in a full-window popup web view that closes when the page asks; consent pages open in
- * CmpPopupWebViewControl.
+ * pages open in a full-window popup web view that follows the page's new windows and closes when
+ * the page asks; consent pages open in CmpPopupWebViewControl.
  */
 using System.Threading.Tasks;
 using DaltaNia.Models;
@@ -123,11 +123,12 @@ internal sealed class AdvertisingManager2
             var webView = new Microsoft.UI.Xaml.Controls.WebView2 { Width = bounds.Width, Height = bounds.Height };
             var popup = new Windows.UI.Xaml.Controls.Primitives.Popup { Child = webView, Width = bounds.Width, Height = bounds.Height };
             var vm = new ViewModels.PopupWebViewViewModel();
+            // The web view follows Url, which a page's new-window request changes.
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.Url)) webView.Source = new System.Uri(vm.Url); };
             vm.Init(url);
             vm.SetOnCloseAction(() => popup.IsOpen = false);
             webView.Loaded += vm.OnWebViewControlLoaded;
             webView.Unloaded += vm.OnWebViewControlUnloaded;
-            webView.Source = new System.Uri(url);
             popup.IsOpen = true;
         });
     }

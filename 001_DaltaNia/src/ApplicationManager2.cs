@@ -204,7 +204,7 @@ internal sealed class ApplicationManager2
                     AccessToken.RefreshToken,
                     AccessToken.SessionId).ConfigureAwait(false);
 
-                // AccessToken is replaced only on success with an AccessTokenInfo tag; otherwise
+                // AccessToken is replaced only on success with an AccessToken tag; otherwise
                 // the old token stays.
                 if (svrRet.ReturnValue)
                 {

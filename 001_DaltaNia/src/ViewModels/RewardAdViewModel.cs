@@ -87,7 +87,7 @@ namespace DaltaNia.ViewModels
         /// This is async void, so callers cannot await it; they get the outcome through tcs, which
         /// Close completes. _closed is reset so this instance can close again after a new Init.
         /// </summary>
-        public override async void Init(string adUnit, AdFormat adType, TaskCompletionSource<DaltaNia.Services.Core.Common.ApiResult> tcs, IAdSettingOptions options)
+        public override async void Init(string adUnit, AdFormat adType, TaskCompletionSource<Common.ApiResult> tcs, IAdSettingOptions options)
         {
             base.Init(adUnit, adType, tcs, options);
 
@@ -658,16 +658,16 @@ namespace DaltaNia.ViewModels
             // Captured before ClearAdList empties the list, so the ad's reward, resource and
             // material ids stay available for the result and the callback.
             var vm = AdList.FirstOrDefault();
-            DaltaNia.Services.Core.Common.ApiResult value;
+            Common.ApiResult value;
             if (success)
             {
                 // On success the Tag carries whether the reward was earned, the reward id and the
                 // settings Comment, even when the user closed early.
-                value = new DaltaNia.Services.Core.Common.ApiResult { Tag = new RewardAdCompleteState { IsCompleted = this.IsCompleted, RewardId = vm?.Ad?.RewardId, Comment = Comment } };
+                value = new Common.ApiResult { Tag = new RewardAdCompleteState { IsCompleted = this.IsCompleted, RewardId = vm?.Ad?.RewardId, Comment = Comment } };
             }
             else
             {
-                value = DaltaNia.Services.Core.Transport.ErrorHandler.MakeErrorResult(0xFFFFFF);
+                value = Transport.ErrorHandler.MakeErrorResult(0xFFFFFF);
             }
             _stopCountDownTimer();
             ClearAdList();

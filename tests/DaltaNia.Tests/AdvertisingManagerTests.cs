@@ -83,6 +83,9 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
         var show = AdvertisingManager.ShowPreloadAd(unitId, AdType.Interstitial).AsTask();
         Assert.True(await Wait.Until(() => Items(unitId, AdType.Interstitial).Any(i => i.Ad?.ResourceId == "r-inter-1")));
         Assert.False(AdPreloader.TryConsumeContext(unitId, out _));
+        // A second show of the unit whose ad is still open completes with the error result.
+        var again = await AdvertisingManager.ShowPreloadAd(unitId, AdType.Interstitial).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(again.ReturnValue);
         AdvertisingManager.CloseAd(unitId);
         await show.WaitAsync(TimeSpan.FromSeconds(5));
     });

@@ -33,11 +33,12 @@ namespace DaltaNia.Controls.Advertising
         public async void Show(string adUnitId, TaskCompletionSource<ApiResult> tcs, IAdSettingOptions options)
         {
             if (Vm == null) return;
-            // A second Show while a popup is open does not open another one; it only asks the view
-            // model to close and returns.
+            // A second Show while a popup is open does not open another one; it asks the view model
+            // to close the open ad and completes this call with the error result.
             if (_popup != null)
             {
                 Vm?.Close(false);
+                tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
                 return;
             }
 

@@ -51,9 +51,10 @@ namespace DaltaNia.Controls.Advertising
             //判断弹出框是否已经打开
             if (_popup != null)
             {
-                // A second call while the popup is open starts no new ad; it only closes the
-                // current one in the view model and leaves the popup up.
+                // A second call while the popup is open starts no new ad; it closes the current one
+                // in the view model and completes this call with the error result.
                 Vm?.Close(false);
+                tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
                 return;
             }
 

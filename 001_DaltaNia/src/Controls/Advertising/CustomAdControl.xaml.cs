@@ -40,10 +40,11 @@ internal sealed partial class CustomAdControl
         }
 
         // A stored container means a show is already in progress, so the view model is closed
-        // instead of starting a second one.
+        // instead of starting a second one, and this call completes with the error result.
         if (_container != null)
         {
             this.Vm?.Close(false);
+            tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
             return;
         }
 

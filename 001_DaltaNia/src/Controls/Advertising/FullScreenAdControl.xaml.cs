@@ -48,11 +48,12 @@ namespace DaltaNia.Controls.Advertising
                 return;
             }
 
-            // A second Show while already displayed opens no new popup. It only calls
-            // Vm.Close(false) and returns.
+            // A second Show while already displayed opens no new popup. It calls Vm.Close(false)
+            // and completes this call with the error result.
             if (_popup != null)
             {
                 Vm?.Close(false);
+                tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
                 return;
             }
 

@@ -52,11 +52,12 @@ namespace DaltaNia.Controls.Advertising
             {
                 return;
             }
-            // A second call while a popup is open only asks the view model to close and does not
-            // open another popup.
+            // A second call while a popup is open asks the view model to close, opens no other
+            // popup and completes this call with the error result.
             if (_popup != null)
             {
                 Vm?.Close(false);
+                tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
                 return;
             }
 

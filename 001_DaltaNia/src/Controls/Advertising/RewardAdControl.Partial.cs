@@ -33,11 +33,12 @@ namespace DaltaNia.Controls.Advertising
         {
             if (Vm is null)
                 return;
-            // If a popup is already open, this asks the view model to close and returns without
-            // opening a second popup.
+            // If a popup is already open, this asks the view model to close and completes this call
+            // with the error result, without opening a second popup.
             if (_popup is not null)
             {
                 Vm?.Close(false);
+                tcs.TrySetResult(Transport.ErrorHandler.MakeErrorResult(0xFFFFFF));
                 return;
             }
             _popup = new Popup { Child = this };

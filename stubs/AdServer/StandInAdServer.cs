@@ -117,6 +117,7 @@ public sealed class StandInAdServer : IDisposable
                 var region = Str(json, "region");
                 var created = new Session { Id = Guid.NewGuid().ToString("N"), AppId = appId, Region = string.IsNullOrEmpty(region) ? "US" : region };
                 lock (_gate) { _bySession[created.Id] = created; Renew(created); }
+                Record(route, json); // with the push channel URI the app handed on
                 return SessionData(created);
             case "token/refresh":
                 lock (_gate)

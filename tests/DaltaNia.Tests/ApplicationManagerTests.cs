@@ -1,5 +1,6 @@
 using System.Reflection;
 using DaltaNia.Models;
+using Windows.Networking.PushNotifications;
 using Windows.Storage;
 using Windows.System.Threading;
 using Xunit;
@@ -28,6 +29,8 @@ public sealed class ApplicationManagerTests
         Assert.False(string.IsNullOrEmpty(ApplicationManager.AccessToken?.Token));
         var session = ApplicationManager.AccessToken.SessionId;
         Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", session).Count > 0));
+        // The sign-in hands the server the app's push channel.
+        Assert.Equal(PushNotificationChannelManager.Channel.Uri, _fixture.Server.Reports.Last(r => r.Route == "init").Body.GetProperty("pushUri").GetString());
     }
 
     [Fact]

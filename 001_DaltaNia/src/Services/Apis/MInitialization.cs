@@ -1,7 +1,8 @@
 /*
- * The ad server's session calls: sign in with the app id, refresh the token, and report the
- * user's consent choices. Each returns the server's answer as an ApiResult; the token calls carry
- * the new AccessToken in Tag.
+ * The ad server's session calls: sign in with the app id and the URI of the app's push channel
+ * (whose toast pushes lead to ToastAd), refresh the token, and report the user's consent choices.
+ * Each returns the server's answer as an ApiResult; the token calls carry the new AccessToken in
+ * Tag.
  */
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -14,14 +15,15 @@ namespace DaltaNia.Services.Apis
 {
     class MInitialization
     {
-        public Task<ApiResult> InitializeAsync(string appId)
+        public async Task<ApiResult> InitializeAsync(string appId)
         {
-            return new MTransport("init").PostAsync<AccessToken>(new Dictionary<string, object>
+            return await new MTransport("init").PostAsync<AccessToken>(new Dictionary<string, object>
             {
                 { "appId", appId },
                 { "deviceId", DeviceInfo.Info.DeviceId },
                 { "region", DeviceInfo.Info.Region },
-            });
+                { "pushUri", await PushNotificationHelper.GetPushUriAsync() },
+            }).ConfigureAwait(false);
         }
 
         public Task<ApiResult> RefreshTokenAsync(string refreshToken, string sessionId)

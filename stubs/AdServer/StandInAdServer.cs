@@ -133,6 +133,7 @@ public sealed class StandInAdServer : IDisposable
                 var region = Str(json, "region");
                 var created = new Session { Id = Guid.NewGuid().ToString("N"), AppId = appId, Region = string.IsNullOrEmpty(region) ? "US" : region };
                 lock (_gate) { _bySession[created.Id] = created; Renew(created); }
+                Record(route, json); // with the push channel URI the app handed on
                 return SessionData(created, app);
             case "token/refresh":
                 lock (_gate)
@@ -143,6 +144,7 @@ public sealed class StandInAdServer : IDisposable
                     return SessionData(s, app);
                 }
             case "cmp/accept": case "cmp/decline":
+                if (string.IsNullOrEmpty(Str(json, "consentStatus"))) throw new ApiError(400, "consentStatus required");
                 Record(route, json);
                 return null;
         }
@@ -188,7 +190,9 @@ public sealed class StandInAdServer : IDisposable
             case "installs/report":
                 Record(route, json);
                 var reported = Str(json, "sessionId") ?? session.Id;
-                lock (_gate) _pending.RemoveAll(p => p.Session == reported);
+                var settled = json.TryGetProperty("apps", out var list) && list.ValueKind == JsonValueKind.Array
+                    ? list.EnumerateArray().Select(a => (Str(a, "productId"), Str(a, "unitId"))).ToList() : new();
+                lock (_gate) _pending.RemoveAll(p => p.Session == reported && settled.Contains((p.ProductId, p.UnitId)));
                 return null;
             default:
                 Record(route, json);

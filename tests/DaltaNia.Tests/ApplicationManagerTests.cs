@@ -4,6 +4,7 @@ using DaltaNia.Bridge;
 using DaltaNia.Controls.Cmp;
 using DaltaNia.Models;
 using Microsoft.UI.Xaml.Controls;
+using Windows.Networking.PushNotifications;
 using Windows.Storage;
 using Windows.System.Threading;
 using Windows.UI.Xaml;
@@ -34,6 +35,8 @@ public sealed class ApplicationManagerTests
         Assert.False(string.IsNullOrEmpty(ApplicationManager.AccessToken?.Token));
         var session = ApplicationManager.AccessToken.SessionId;
         Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", session).Count > 0));
+        // The sign-in hands the server the app's push channel.
+        Assert.Equal(PushNotificationChannelManager.Channel.Uri, _fixture.Server.Reports.Last(r => r.Route == "init").Body.GetProperty("pushUri").GetString());
     }
 
     [Fact]
@@ -44,6 +47,10 @@ public sealed class ApplicationManagerTests
         _fixture.Server.AddPendingInstall(session, "product-9", "banner-unit");
         ApplicationManager2.CheckInstallTasks();
         Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", "product-9").Count > 0));
+        // The report names each app by the keys installs/pending gave it.
+        var app = _fixture.Server.Reports.Last(r => r.Route == "installs/report" && r.Body.ToString().Contains("product-9")).Body.GetProperty("apps")[0];
+        Assert.Equal("product-9", app.GetProperty("productId").GetString());
+        Assert.Equal("banner-unit", app.GetProperty("unitId").GetString());
     }
 
     private static ThreadPoolTimer RefreshTimer() =>

@@ -27,10 +27,9 @@ namespace Windows.System.Threading
     public sealed class ThreadPoolTimer
     {
         private global::System.Threading.Timer _timer;
-        public TimeSpan Period { get; private set; }
         public static ThreadPoolTimer CreatePeriodicTimer(TimerElapsedHandler handler, TimeSpan period)
         {
-            var t = new ThreadPoolTimer { Period = period };
+            var t = new ThreadPoolTimer();
             t._handler = handler;
             t._timer = new global::System.Threading.Timer(_ => t.Fire(), null, period, period);
             return t;
@@ -44,12 +43,11 @@ namespace Windows.System.Threading
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer { uint Length { get; } }
+    public interface IBuffer { }
     internal sealed class ByteBuffer : IBuffer
     {
         public readonly byte[] Bytes;
         public ByteBuffer(byte[] bytes) { Bytes = bytes; }
-        public uint Length => (uint)Bytes.Length;
     }
 }
 
@@ -72,7 +70,7 @@ namespace Windows.Security.Cryptography.Core
 {
     using Windows.Storage.Streams;
 
-    public static class HashAlgorithmNames { public static string Md5 => "MD5"; public static string Sha256 => "SHA256"; }
+    public static class HashAlgorithmNames { public static string Md5 => "MD5"; }
 
     public sealed class HashAlgorithmProvider
     {
@@ -97,14 +95,11 @@ namespace Windows.UI.Notifications
     public sealed class ToastNotification { }
     public sealed class ToastNotifier
     {
-        /// <summary>Toasts shown, in order.</summary>
-        public List<ToastNotification> Shown { get; } = new List<ToastNotification>();
-        public void Show(ToastNotification notification) => Shown.Add(notification);
+        public void Show(ToastNotification notification) { }
     }
     public static class ToastNotificationManager
     {
-        public static ToastNotifier Notifier { get; } = new ToastNotifier();
-        public static ToastNotifier CreateToastNotifier() => Notifier;
+        public static ToastNotifier CreateToastNotifier() => new ToastNotifier();
     }
 }
 
@@ -116,15 +111,14 @@ namespace Windows.Networking.PushNotifications
 
     public sealed class PushNotificationReceivedEventArgs
     {
-        public PushNotificationType NotificationType { get; set; }
-        public ToastNotification ToastNotification { get; set; }
+        public PushNotificationType NotificationType { get; }
+        public ToastNotification ToastNotification { get; }
     }
 
     public sealed class PushNotificationChannel
     {
-        public string Uri { get; set; } = "https://push.invalid/channel";
+        public string Uri { get; } = "https://push.invalid/channel";
         public event TypedEventHandler<PushNotificationChannel, PushNotificationReceivedEventArgs> PushNotificationReceived;
-        public void RaisePushNotificationReceived(PushNotificationReceivedEventArgs args) => PushNotificationReceived?.Invoke(this, args);
     }
 
     public static class PushNotificationChannelManager
@@ -137,23 +131,19 @@ namespace Windows.Networking.PushNotifications
 namespace Windows.UI.Popups
 {
     public delegate void UICommandInvokedHandler(IUICommand command);
-    public interface IUICommand { string Label { get; set; } UICommandInvokedHandler Invoked { get; set; } }
+    public interface IUICommand { UICommandInvokedHandler Invoked { get; } }
 
     public sealed class UICommand : IUICommand
     {
-        public UICommand(string label, UICommandInvokedHandler action, object commandId) { Label = label; Invoked = action; Id = commandId; }
-        public object Id { get; set; }
-        public string Label { get; set; }
-        public UICommandInvokedHandler Invoked { get; set; }
+        public UICommand(string label, UICommandInvokedHandler action, object commandId) { Invoked = action; }
+        public UICommandInvokedHandler Invoked { get; }
     }
 
     public sealed class MessageDialog
     {
         /// <summary>Index of the command ShowAsync picks (runs its handler and returns it); -1 picks none.</summary>
         public static int ChosenCommandIndex { get; set; } = -1;
-        public MessageDialog(string content, string title) { Content = content; Title = title; }
-        public string Content { get; set; }
-        public string Title { get; set; }
+        public MessageDialog(string content, string title) { }
         public IList<IUICommand> Commands { get; } = new List<IUICommand>();
         public IAsyncOperation<IUICommand> ShowAsync()
         {

@@ -73,21 +73,18 @@ namespace Windows.UI.Core
         public void Complete() => _queue.CompleteAdding();
     }
 
-    public sealed class WindowSizeChangedEventArgs { public Size Size { get; set; } public bool Handled { get; set; } }
-    public sealed class VisibilityChangedEventArgs { public bool Visible { get; set; } public bool Handled { get; set; } }
-    public sealed class WindowActivatedEventArgs { public CoreWindowActivationState WindowActivationState { get; set; } public bool Handled { get; set; } }
+    public sealed class WindowSizeChangedEventArgs { public Size Size { get; } }
+    public sealed class VisibilityChangedEventArgs { }
+    public sealed class WindowActivatedEventArgs { public CoreWindowActivationState WindowActivationState { get; } }
 
     public sealed class CoreWindow
     {
         private static readonly CoreWindow Instance = new CoreWindow();
         public static CoreWindow GetForCurrentThread() => Instance;
         public CoreDispatcher Dispatcher { get; } = new CoreDispatcher();
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; } = true;
         public event TypedEventHandler<CoreWindow, WindowActivatedEventArgs> Activated;
         public event TypedEventHandler<CoreWindow, VisibilityChangedEventArgs> VisibilityChanged;
-        public void RaiseActivated(CoreWindowActivationState state) => Activated?.Invoke(this, new WindowActivatedEventArgs { WindowActivationState = state });
-        /// <summary>Sets Visible and raises VisibilityChanged.</summary>
-        public void RaiseVisibilityChanged(bool visible) { Visible = visible; VisibilityChanged?.Invoke(this, new VisibilityChangedEventArgs { Visible = visible }); }
     }
 }
 
@@ -103,20 +100,20 @@ namespace Windows.Media.Core
 {
     using Windows.Storage;
 
-    public sealed class MediaSourceError { public Exception ExtendedError { get; set; } }
-    public sealed class MediaSourceOpenOperationCompletedEventArgs { public MediaSourceError Error { get; set; } }
+    public sealed class MediaSourceError { }
+    public sealed class MediaSourceOpenOperationCompletedEventArgs { public MediaSourceError Error { get; } }
 
+    /// <summary>Opens nothing by itself: the host's media pipeline is played through RaiseOpenOperationCompleted.</summary>
     public sealed class MediaSource : IDisposable
     {
-        public StorageFile File { get; private set; }
-        public TimeSpan? Duration { get; set; }
-        public static MediaSource CreateFromStorageFile(StorageFile file) => new MediaSource { File = file };
+        public TimeSpan? Duration { get; private set; }
+        public static MediaSource CreateFromStorageFile(StorageFile file) => new MediaSource();
         public event TypedEventHandler<MediaSource, MediaSourceOpenOperationCompletedEventArgs> OpenOperationCompleted;
-        /// <summary>Plays the part of the media pipeline: sets Duration and raises OpenOperationCompleted.</summary>
-        public void RaiseOpenOperationCompleted(TimeSpan? duration, MediaSourceError error = null)
+        /// <summary>Plays the part of the media pipeline: the video opens with its duration.</summary>
+        public void RaiseOpenOperationCompleted(TimeSpan? duration)
         {
             Duration = duration;
-            OpenOperationCompleted?.Invoke(this, new MediaSourceOpenOperationCompletedEventArgs { Error = error });
+            OpenOperationCompleted?.Invoke(this, new MediaSourceOpenOperationCompletedEventArgs());
         }
         public void Dispose() { }
     }
@@ -127,8 +124,7 @@ namespace Windows.Media.Playback
     public sealed class MediaPlayer
     {
         public double Volume { get; set; } = 1;
-        public bool IsPlaying { get; private set; }
-        public void Play() => IsPlaying = true;
-        public void Pause() => IsPlaying = false;
+        public void Play() { }
+        public void Pause() { }
     }
 }

@@ -160,7 +160,6 @@ namespace Windows.UI.Xaml
                 (value as FrameworkElement)?.SetLive(true);
             }
         }
-        public CoreDispatcher Dispatcher => CoreWindow.GetForCurrentThread().Dispatcher;
         public event WindowSizeChangedEventHandler SizeChanged;
     }
 
@@ -215,8 +214,7 @@ namespace Windows.UI.Xaml.Media.Imaging
     public sealed class BitmapImage : DependencyObject
     {
         public BitmapImage() { }
-        public BitmapImage(Uri uriSource) { UriSource = uriSource; }
-        public Uri UriSource { get; set; }
+        public BitmapImage(Uri uriSource) { }
     }
 }
 
@@ -241,7 +239,6 @@ namespace Windows.UI.Xaml.Navigation
 
     public sealed class NavigatingCancelEventArgs
     {
-        public bool Cancel { get; set; }
         public NavigationMode NavigationMode { get; set; }
     }
 }
@@ -329,21 +326,16 @@ namespace Windows.UI.Xaml.Controls
 
         public bool Navigate(Type sourcePageType, object parameter = null)
         {
-            if (!Show(sourcePageType, parameter, NavigationMode.New)) return false;
+            Show(sourcePageType, parameter, NavigationMode.New);
             return true;
         }
 
-        public void GoBack(NavigationTransitionInfo transitionInfoOverride = null) { if (CanGoBack) { var (t, p) = _back.Peek(); if (Show(t, p, NavigationMode.Back)) _back.Pop(); } }
+        public void GoBack(NavigationTransitionInfo transitionInfoOverride = null) { if (CanGoBack) { var (t, p) = _back.Pop(); Show(t, p, NavigationMode.Back); } }
 
-        private bool Show(Type type, object parameter, NavigationMode mode)
+        private void Show(Type type, object parameter, NavigationMode mode)
         {
             var old = Content as Page;
-            if (old != null)
-            {
-                var cancel = new NavigatingCancelEventArgs { NavigationMode = mode };
-                old.OnNavigatingFrom(cancel);
-                if (cancel.Cancel) return false;
-            }
+            old?.OnNavigatingFrom(new NavigatingCancelEventArgs { NavigationMode = mode });
             var page = (Page)Activator.CreateInstance(type, true);
             if (mode == NavigationMode.New && _current.type != null) _back.Push(_current);
             _current = (type, parameter);
@@ -351,7 +343,6 @@ namespace Windows.UI.Xaml.Controls
             old?.OnNavigatedFrom(args);
             Content = page;
             page.OnNavigatedTo(args);
-            return true;
         }
     }
 

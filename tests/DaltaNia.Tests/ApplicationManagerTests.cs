@@ -107,11 +107,12 @@ public sealed class ApplicationManagerTests
         long Stored() => (long)ApplicationData.Current.LocalSettings.Values["CmpExpiredTs"];
         var now = DateTimeOffset.UtcNow;
 
-        ApplicationManager2.UpdateCmpConstentExpiredTime(now.AddHours(1).ToUnixTimeSeconds());
+        // The consent expiry the app's local settings hold from an earlier run.
+        ApplicationData.Current.LocalSettings.Values["CmpExpiredTs"] = now.AddHours(1).ToUnixTimeSeconds();
         var notDue = await ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.False(notDue.ReturnValue);
 
-        ApplicationManager2.UpdateCmpConstentExpiredTime(now.AddSeconds(-1).ToUnixTimeSeconds());
+        ApplicationData.Current.LocalSettings.Values["CmpExpiredTs"] = now.AddSeconds(-1).ToUnixTimeSeconds();
         var open = ApplicationManager.OpenCmp(ServerFixture.AppId, ServerFixture.Secret).AsTask();
         const string accept = "{\"consentStatus\":\"accepted-by-page\",\"consentPermissions\":{\"necessary\":true,\"marketing\":false}}";
         await SendFromCmpPage("CMPConsentAccept", accept);

@@ -80,6 +80,7 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
             var show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();
             UserClose(await Shown<UserControl>(container));
             Assert.True((await show.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+            Assert.True(await Wait.Until(() => _fixture.Reported("events", unitId).Any(b => b.Contains("closed"))), "the user's close was not reported");
             Assert.Empty(container.Children);
 
             show = AdvertisingManager.ShowAd(unitId, adType, options).AsTask();

@@ -522,9 +522,11 @@ namespace DaltaNia.ViewModels
         /// <summary>
         /// Keeps only the given item. Every other item has its open handler detached and is cleaned
         /// up before removal, and the index resets to 0, where the kept item now sits.
+        /// The kept item becomes CurrentAdvertisement, on which ManuallyClose reports the close.
         /// </summary>
         private void _tryRemoveOutdatedItem(AdvertisementDisplayItem item)
         {
+            CurrentAdvertisement = item;
             if (AdList.Count <= 1)
             {
                 return;

@@ -176,8 +176,9 @@ namespace DaltaNia.Bridge
                 // `args` instance.
                 EventRegistrationTokenTable<EventHandler<global::DaltaNia.Bridge.MessageExchangeArgs>>.GetOrCreateEventRegistrationTokenTable(ref this._MessageExchange).InvocationList.Invoke(this, args);
                 // The string carried by `tcs` is ignored; the return value is whatever a handler
-                // put in `args.Result` before completing.
-                await tcs.Task;
+                // put in `args.Result` before completing. The await does not resume on the caller's
+                // context, whose thread is blocked in `MgExchange`'s Wait.
+                await tcs.Task.ConfigureAwait(false);
                 return args.Result;
             }
             finally

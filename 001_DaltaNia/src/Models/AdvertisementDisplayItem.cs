@@ -152,6 +152,7 @@ namespace DaltaNia.Models
                 {
                     url = $@"ms-windows-store://pdp/?ProductId={Ad.Redirect.WindowsApp.ProductId}";
                 }
+                // An ad that leads nowhere launches nothing; its click is still reported.
                 if (!string.IsNullOrEmpty(url))
                 {
                     if (url.Contains("?"))
@@ -162,8 +163,8 @@ namespace DaltaNia.Models
                     {
                         url += $@"?cid=ad-{AdUnitId}:{Ad.ResourceId}";
                     }
+                    await Launcher.LaunchUriAsync(new Uri(url));
                 }
-                await Launcher.LaunchUriAsync(new Uri(url));
                 await this.ReportClickAd();
 
                 var handler = this.ClickHandler;

@@ -2,9 +2,9 @@
  * Keeps at most one ad control per unit id in a static dictionary. CreateAdControl returns the
  * cached control when the id is present. Otherwise it builds the control for the format, attaches
  * the caller's show, close, click and in-app web view callbacks, stores it and returns it. Each
- * close callback runs the caller's handler and then removes the entry, so a later create builds a
- * fresh control. ForceCloseAdControl looks the entry up and calls Close on the typed control.
- * RemoveAdControlItem drops an entry without closing it.
+ * close callback removes the entry and then runs the caller's handler, so a create from that
+ * handler or later builds a fresh control. ForceCloseAdControl looks the entry up and calls Close
+ * on the typed control. RemoveAdControlItem drops an entry without closing it.
  */
 namespace DaltaNia.Utilities
 {
@@ -61,13 +61,12 @@ namespace DaltaNia.Utilities
                     fullScreenAdControl.SetOnClickEvent(onClickHandler);
                     fullScreenAdControl.SetOnInAppWebViewHandler(onInAppWebViewHandler);
                     fullScreenAdControl.SetOnShowEvent(onShowHandler);
-                    // The caller's handler runs first and is skipped when it is null. The entry is
-                    // removed afterwards, so a handler that calls CreateAdControl for the same id
-                    // gets this cached control back rather than a new one.
+                    // The entry is removed first, so a caller's handler that calls CreateAdControl
+                    // for the same id gets a new control; a null handler is skipped.
                     fullScreenAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = fullScreenAdControl;
                     break;
@@ -78,8 +77,8 @@ namespace DaltaNia.Utilities
                     interstitialAdControl.SetOnShowEvent(onShowHandler);
                     interstitialAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = interstitialAdControl;
                     break;
@@ -93,8 +92,8 @@ namespace DaltaNia.Utilities
                     bannerAdControl.SetOnShowEvent(onShowHandler);
                     bannerAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = bannerAdControl;
                     break;
@@ -105,8 +104,8 @@ namespace DaltaNia.Utilities
                     coupletAdControl.SetOnShowEvent(onShowHandler);
                     coupletAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = coupletAdControl;
                     break;
@@ -117,8 +116,8 @@ namespace DaltaNia.Utilities
                     rewardAdControl.SetOnShowEvent(onShowHandler);
                     rewardAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = rewardAdControl;
                     break;
@@ -130,8 +129,8 @@ namespace DaltaNia.Utilities
                     customAdControl.SetOnShowEvent(onShowHandler);
                     customAdControl.SetOnCloseEvent((AdCloseEventArgs2 e) =>
                     {
-                        onCloseHandler?.Invoke(e);
                         RemoveAdControlItem(unitId);
+                        onCloseHandler?.Invoke(e);
                     });
                     ucontrol = customAdControl;
                     break;

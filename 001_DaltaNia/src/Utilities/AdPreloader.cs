@@ -220,13 +220,16 @@ namespace DaltaNia.Utilities
             foreach (var context in snapshot)
             {
                 CleanupContext(context, true);
+                // A preload still waiting for its web ads ends with the error result.
+                context.Tcs?.TrySetResult(ErrorHandler.MakeErrorResult(0xFFFFFF));
             }
             contexts.Clear();
         }
 
         /// <summary>
-        /// At the cap, the oldest context is removed and its web views are closed before the new
-        /// one is appended; with 5 queued, the first is evicted and the new one becomes fifth.
+        /// At the cap, the oldest context is removed, its web views are closed and a preload still
+        /// waiting on it fails before the new one is appended; with 5 queued, the first is evicted
+        /// and the new one becomes fifth.
         /// </summary>
         private static void AddPreloadContext(string adUnitId, AdContext context)
         {
@@ -237,6 +240,7 @@ namespace DaltaNia.Utilities
                     var head = contexts[0];
                     contexts.RemoveAt(0);
                     CleanupContext(head, true);
+                    head.Tcs?.TrySetResult(ErrorHandler.MakeErrorResult(0xFFFFFF));
                 }
                 contexts.Add(context);
             }

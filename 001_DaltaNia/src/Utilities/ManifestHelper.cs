@@ -1,10 +1,11 @@
 /*
  * Reads the app package's installed AppxManifest.xml, parses it as XML and collects the Name
- * attribute of every child of one fixed node, then checks that internetClient is in that list.
- * InitAppxmanifestFile loads the file, GetCapabilities picks the node by position, and
+ * attribute of every element in its Capabilities node, then checks that internetClient is in that
+ * list. InitAppxmanifestFile loads the file, GetCapabilities picks the node by name, and
  * EnsuareManifestSettings throws when the name is absent.
  */
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.Storage;
@@ -25,11 +26,10 @@ namespace DaltaNia.Utilities
             var appxmanifest = await FileIO.ReadTextAsync(file);
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(appxmanifest);
-            // Returns the children of the document's second child node, which GetCapabilities then
-            // indexes by position.
-            return xmlDocument.ChildNodes[1].ChildNodes;
+            // Returns the children of the Package element, among which GetCapabilities finds its node.
+            return xmlDocument.DocumentElement.ChildNodes;
         }
-        public static async void EnsuareManifestSettings()
+        public static async Task EnsuareManifestSettings()
         {
             var capibilities = await GetCapabilities();
             if (!capibilities.Contains(InternetCap))
@@ -43,14 +43,15 @@ namespace DaltaNia.Utilities
             try
             {
                 var data = await InitAppxmanifestFile();
-                // The eighth child is read as the capabilities node; any failure in reading,
-                // parsing or indexing falls into the catch below and yields an empty list.
-                var capabilitiesNode = data[7];
+                // The Capabilities node is found by name; any failure in reading or parsing falls
+                // into the catch below and yields an empty list.
+                var capabilitiesNode = data.Cast<XmlNode>().First(n => n.LocalName == "Capabilities");
                 var capabilitiesChild = capabilitiesNode.ChildNodes;
                 var capibilitiesInfo = new List<string>();
-                for (int i = 0; i < capabilitiesChild.Count; i++)
+                // Comments and other non-element nodes among the capabilities are skipped.
+                foreach (var capability in capabilitiesChild.OfType<XmlElement>())
                 {
-                    capibilitiesInfo.Add((capabilitiesChild[i].Attributes["Name"] as XmlAttribute).Value);
+                    capibilitiesInfo.Add(capability.GetAttribute("Name"));
                 }
                 return capibilitiesInfo;
             }

@@ -122,7 +122,10 @@ internal sealed class ApplicationManager2
 
     private static void Current_UnhandledException(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs e)
     {
-        e.Handled = true;
+        // Only a fault thrown through the library's own code is kept from ending the app; the
+        // host app's own faults stay unhandled.
+        e.Handled = e.Exception != null && System.Linq.Enumerable.Any(new System.Diagnostics.StackTrace(e.Exception).GetFrames(),
+            f => f.GetMethod()?.DeclaringType?.Assembly == typeof(ApplicationManager2).Assembly);
     }
 #endregion
 

@@ -60,10 +60,10 @@ namespace Windows.UI.Core
                 {
                     callback(state);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     // As on Windows: the app's UnhandledException handlers may mark it handled.
-                    var args = new Windows.UI.Xaml.UnhandledExceptionEventArgs();
+                    var args = new Windows.UI.Xaml.UnhandledExceptionEventArgs { Exception = e };
                     Windows.UI.Xaml.Application.Current.RaiseUnhandledException(args);
                     if (!args.Handled) throw;
                 }

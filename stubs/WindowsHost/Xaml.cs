@@ -107,6 +107,7 @@ namespace Windows.UI.Xaml
     public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
     public sealed class UnhandledExceptionEventArgs
     {
+        public Exception Exception { get; internal set; }
         public bool Handled { get; set; }
     }
 

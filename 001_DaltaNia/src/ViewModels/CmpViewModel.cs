@@ -195,9 +195,11 @@ namespace DaltaNia.ViewModels
             var query = string.Join("&", kvList.Select(
                                         t => $"{Uri.EscapeDataString(t.Key)}={Uri.EscapeDataString(t.Value ?? string.Empty)}"));
             var sb = new StringBuilder();
-            // The new query follows a ? added to the raw link text.
-            sb.Append(uriString + "?");
+            // The new query joins the link's own query, if any, ahead of its fragment.
+            sb.Append(targetUri.GetLeftPart(UriPartial.Path));
+            sb.Append(string.IsNullOrEmpty(targetUri.Query) ? "?" : targetUri.Query + "&");
             sb.Append(query);
+            sb.Append(targetUri.Fragment);
 
             await Launcher.LaunchUriAsync(new Uri(sb.ToString()));
         }
@@ -210,9 +212,12 @@ namespace DaltaNia.ViewModels
             }
 
             // Removing the handlers stops window size changes and page messages from reaching this
-            // view model once the control leaves the tree.
-            _bridge.MessageExchange -= OnBridgeMessageExchange;
-            kWebView2.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
+            // view model once the control leaves the tree; either may not exist yet when the
+            // control leaves before the Loaded handler has finished.
+            if (_bridge != null)
+                _bridge.MessageExchange -= OnBridgeMessageExchange;
+            if (kWebView2.CoreWebView2 != null)
+                kWebView2.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
             Window.Current.SizeChanged -= Current_SizeChanged;
         }
 

@@ -52,7 +52,11 @@ namespace DaltaNia.ViewModels
             if (sender is WebView2 webView)
             {
                 await webView.EnsureCoreWebView2Async();
+                // A repeated Loaded replaces the earlier subscriptions and bridge instead of adding more.
+                webView.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
                 webView.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
+                if (_bridge != null)
+                    _bridge.MessageExchange -= OnBridgeMessageExchange;
                 _bridge = new AdHostBridge();
                 _bridge.MessageExchange += OnBridgeMessageExchange;
 
@@ -67,8 +71,11 @@ namespace DaltaNia.ViewModels
         {
             if (sender is WebView2 webView)
             {
-                webView.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
-                _bridge.MessageExchange -= OnBridgeMessageExchange;
+                // Unloaded may come before the core and the bridge of the Loaded handler exist.
+                if (webView.CoreWebView2 != null)
+                    webView.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
+                if (_bridge != null)
+                    _bridge.MessageExchange -= OnBridgeMessageExchange;
             }
         }
         private void OnNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)

@@ -42,13 +42,12 @@ namespace DaltaNia.Utilities
             var scriptString = functionName + "(";
             for (var i = 0; i < parameters.Length; i++)
             {
-                if (JsonParseHelper.Serialize(parameters[i], out string json))
+                // An argument that fails to serialize is passed as null, so the others keep their
+                // places and no comma trails.
+                scriptString += JsonParseHelper.Serialize(parameters[i], out string json) ? json : "null";
+                if (i < parameters.Length - 1)
                 {
-                    scriptString += json;
-                    if (i < parameters.Length - 1)
-                    {
-                        scriptString += ", ";
-                    }
+                    scriptString += ", ";
                 }
             }
 
@@ -119,6 +118,12 @@ namespace DaltaNia.Utilities
             {
                 // 确保WebView2不在其他容器中
                 DetachWebView2Core(webView2);
+
+                // A different WebView2 shown here before loses its size handler and its record.
+                if (container.Content is WebView2 oldWebView2)
+                {
+                    DetachWebView2Core(oldWebView2);
+                }
                 
                 // 设置初始大小
                 UpdateWebViewSize(webView2, container);

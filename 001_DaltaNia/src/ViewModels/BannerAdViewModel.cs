@@ -429,9 +429,9 @@ namespace DaltaNia.ViewModels
             _tryRemoveOutdatedItem(item);
             AdUnitEnable = true;
 
-            // The view is reported after the item is visible. With ConfigureAwait(false), the call
-            // to TryPreloadNextAd need not resume on the UI thread.
-            await item.ReportShowAd().ConfigureAwait(false);
+            // The view is reported after the item is visible. The await resumes on the UI thread,
+            // where TryPreloadNextAd touches the timer and the flags.
+            await item.ReportShowAd();
             TryPreloadNextAd();
         }
 

@@ -222,13 +222,12 @@ namespace DaltaNia.ViewModels
         }
 
         /// <summary>
-        /// Expects LeftAdList to hold an item at LeftSelectedIndex; the null check only covers a
-        /// null entry. The popup query carries the device id, the access token's session and token,
+        /// Does nothing while LeftAdList holds no item at LeftSelectedIndex. The popup query carries the device id, the access token's session and token,
         /// the app id, the unit id and the ad's resource and material ids.
         /// </summary>
         public void ShowLeftFeedback()
         {
-            var item = LeftAdList[LeftSelectedIndex];
+            var item = LeftAdList.ElementAtOrDefault(LeftSelectedIndex);
             if (item is null)
             {
                 return;
@@ -238,7 +237,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowRightFeedback()
         {
-            var item = RightAdList[RightSelectedIndex];
+            var item = RightAdList.ElementAtOrDefault(RightSelectedIndex);
             if (item is null)
             {
                 return;
@@ -258,7 +257,7 @@ namespace DaltaNia.ViewModels
                 return false;
             }
             // Only the side closed last reports the close. Hiding the first side reports nothing.
-            var item = LeftAdList[LeftSelectedIndex];
+            var item = LeftAdList.ElementAtOrDefault(LeftSelectedIndex);
             item?.ReportClose();
             Close(true);
 
@@ -272,7 +271,7 @@ namespace DaltaNia.ViewModels
             {
                 return false;
             }
-            var item = RightAdList[RightSelectedIndex];
+            var item = RightAdList.ElementAtOrDefault(RightSelectedIndex);
             item?.ReportClose();
             Close(true);
             return true;
@@ -390,9 +389,9 @@ namespace DaltaNia.ViewModels
 
             if (RightEnable)
             {
-                // The right side gets the second ad only when exactly two came back. With one ad,
-                // or three or more, both sides show adList[0].
-                var adv = adList.Count == 2 ? adList[1] : adList[0];
+                // The right side gets the second ad whenever two or more came back. With one ad,
+                // both sides show adList[0].
+                var adv = adList.Count >= 2 ? adList[1] : adList[0];
                 var uniqueKey = $"{AdUnitId}_{1}";
                 AddNewAd(uniqueKey, adv, false, context);
             }

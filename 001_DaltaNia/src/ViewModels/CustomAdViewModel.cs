@@ -83,6 +83,7 @@ namespace DaltaNia.ViewModels
         /// Created once and reused for every video countdown in this instance.
         /// </summary>
         private Windows.UI.Xaml.DispatcherTimer _countDownTimer;
+        private EventHandler<object> _countDownTick;
         /// <summary>
         /// These handlers are copied into each display item when the item is built, so an item
         /// built before a setter runs keeps the old value.
@@ -198,7 +199,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         public void ManuallyClose()
         {
-            var model = AdList[SelectedIndex];
+            var model = AdList.ElementAtOrDefault(SelectedIndex);
             model?.ReportClose();
             Close(true);
         }
@@ -217,7 +218,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         public void ShowFeedback()
         {
-            var model = AdList[SelectedIndex];
+            var model = AdList.ElementAtOrDefault(SelectedIndex);
             if (model == null)
             {
                 return;
@@ -434,8 +435,8 @@ namespace DaltaNia.ViewModels
             AdUnitEnable = true;
             _isFirstRequest = false;
 
-            // ConfigureAwait(false) means the preload below may run off the UI thread.
-            await model.ReportShowAd().ConfigureAwait(false);
+            // The await resumes on the UI thread, where the preload below touches the timer and flags.
+            await model.ReportShowAd();
             TryPreloadNextAd();
         }
 
@@ -583,7 +584,9 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close(false);
+                // The event may come on a background thread; Close touches the view, so it runs on
+                // the UI thread.
+                DispatcherHelper.SafeInvoke(() => Close(false));
                 return;
             }
 
@@ -700,7 +703,9 @@ namespace DaltaNia.ViewModels
                 IsCountDownVisible = true;
                 TipsContent = $"{countDown}S";
                 _countDownTimer.Start();
-                _countDownTimer.Tick += (sender, o) =>
+                // The tick of an earlier countdown is removed, so only this count runs the timer.
+                _countDownTimer.Tick -= _countDownTick;
+                _countDownTick = (sender, o) =>
                 {
                     // Keeps the value from going below zero.
                     if (countDown > 0) countDown--;
@@ -713,6 +718,7 @@ namespace DaltaNia.ViewModels
                         IsCountDownVisible = false;
                     }
                 };
+                _countDownTimer.Tick += _countDownTick;
             });
         }
 

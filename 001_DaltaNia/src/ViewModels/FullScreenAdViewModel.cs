@@ -73,6 +73,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         private bool _isMute = true;
         private DispatcherTimer _countDownTimer;
+        private EventHandler<object> _countDownTick;
         private Action _fadeInHandler;
 
         private Action<AdCloseEventArgs2> _closeHandler;
@@ -355,7 +356,9 @@ namespace DaltaNia.ViewModels
             if (args.Error != null)
             {
                 // An open error ends the ad as a failure.
-                Close(false);
+                // The event may come on a background thread; Close touches the view, so it runs on
+                // the UI thread.
+                DispatcherHelper.SafeInvoke(() => Close(false));
                 return;
             }
 
@@ -479,7 +482,9 @@ namespace DaltaNia.ViewModels
                 IsCountDownVisible = true;
                 TipsContent = $"{countDown}S";
                 _countDownTimer.Start();
-                _countDownTimer.Tick += (sender, o) =>
+                // The tick of an earlier countdown is removed, so only this count runs the timer.
+                _countDownTimer.Tick -= _countDownTick;
+                _countDownTick = (sender, o) =>
                 {
                     if (countDown > 0)
                     {
@@ -494,6 +499,7 @@ namespace DaltaNia.ViewModels
                         IsCountDownVisible = false;
                     }
                 };
+                _countDownTimer.Tick += _countDownTick;
             });
         }
 
@@ -555,7 +561,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         public void ShowFeedback()
         {
-            var item = AdList[SelectedIndex];
+            var item = AdList.ElementAtOrDefault(SelectedIndex);
             if (item == null)
             {
                 return;

@@ -79,6 +79,7 @@ namespace DaltaNia.ViewModels
         /// start call.
         /// </summary>
         private DispatcherTimer _countDownTimer;
+        private EventHandler<object> _countDownTick;
 
         /// <summary>
         /// Invoked by Close after Tcs is settled; the click and web-view handlers below are handed
@@ -291,7 +292,7 @@ namespace DaltaNia.ViewModels
         public void ManuallyClose()
         {
             // Reports the close for the item on screen before closing with a success result.
-            var item = AdList[SelectedIndex];
+            var item = AdList.ElementAtOrDefault(SelectedIndex);
             item?.ReportClose();
             Close(true);
         }
@@ -310,7 +311,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         public void ShowFeedback()
         {
-            var selectedAd = AdList[SelectedIndex];
+            var selectedAd = AdList.ElementAtOrDefault(SelectedIndex);
             if (selectedAd == null)
             {
                 return;
@@ -533,8 +534,8 @@ namespace DaltaNia.ViewModels
             AdUnitEnable = true;
             _isFirstRequest = false;
 
-            // Because of ConfigureAwait(false), the preload call below may run off the UI thread.
-            await item.ReportShowAd().ConfigureAwait(false);
+            // The await resumes on the UI thread, where the preload below touches the timer and flags.
+            await item.ReportShowAd();
 
             TryPreloadNextAd();
         }
@@ -674,7 +675,9 @@ namespace DaltaNia.ViewModels
             // A source that fails to open ends the view as a failure.
             if (args.Error != null)
             {
-                Close(false);
+                // The event may come on a background thread; Close touches the view, so it runs on
+                // the UI thread.
+                DispatcherHelper.SafeInvoke(() => Close(false));
                 return;
             }
 
@@ -810,7 +813,10 @@ namespace DaltaNia.ViewModels
                     }
                 }
 
-                _countDownTimer.Tick += TimerOnTick;
+                // The tick of an earlier countdown is removed, so only this count runs the timer.
+                _countDownTimer.Tick -= _countDownTick;
+                _countDownTick = TimerOnTick;
+                _countDownTimer.Tick += _countDownTick;
             });
         }
 

@@ -415,7 +415,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         public void ShowFeedback()
         {
-            var vm = AdList[SelectedIndex];
+            var vm = AdList.ElementAtOrDefault(SelectedIndex);
             if (vm == null)
             {
                 return;
@@ -458,7 +458,9 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close(false);
+                // The event may come on a background thread; Close touches the view, so it runs on
+                // the UI thread.
+                DispatcherHelper.SafeInvoke(() => Close(false));
                 return;
             }
 

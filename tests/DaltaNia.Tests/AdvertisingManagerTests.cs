@@ -1,5 +1,6 @@
 using DaltaNia.Controls.Advertising;
 using DaltaNia.Models;
+using DaltaNia.Services.Core.Common;
 using DaltaNia.Utilities;
 using Windows.UI.Popups;
 using Windows.UI.Xaml;
@@ -159,6 +160,31 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
     });
 
     [Fact]
+    public void CloseAdEventHandler_ShowingTheUnitAgain_GetsANewAd() => UiThread.Run(async () =>
+    {
+        const string unitId = "interstitial-unit";
+        Task<AsyncProcessResult> again = null;
+        // The calling app shows the unit's next ad as soon as the last one closes.
+        EventHandler<AdCloseEventArgs> onClose = (s, e) => again ??= AdvertisingManager.ShowAd(unitId, AdType.Interstitial).AsTask();
+        AdvertisingManager.CloseAdEvent += onClose;
+        try
+        {
+            var show = AdvertisingManager.ShowAd(unitId, AdType.Interstitial).AsTask();
+            var first = await Shown<InterstitialAdControl>();
+            AdvertisingManager.CloseAd(unitId);
+            await show.WaitAsync(TimeSpan.FromSeconds(5));
+
+            Assert.NotSame(first, await Shown<InterstitialAdControl>());
+            AdvertisingManager.CloseAd(unitId);
+            Assert.False((await again.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+        }
+        finally
+        {
+            AdvertisingManager.CloseAdEvent -= onClose;
+        }
+    });
+
+    [Fact]
     public void ClickOnAd_RaisesClickAdEvent_LaunchesTargetAndReportsIt() => UiThread.Run(async () =>
     {
         const string unitId = "fullscreen-unit";
@@ -176,6 +202,15 @@ public sealed class AdvertisingManagerTests : IAsyncLifetime
             Assert.Contains(new Uri("https://example.com/?cid=ad-fullscreen-unit:r-full-1"), Windows.System.Launcher.LaunchedUris);
             Assert.True(await Wait.Until(() => _fixture.Reported("events", unitId).Any(b => b.Contains("clicked"))));
             AdvertisingManager.CloseAd(unitId);
+            await show.WaitAsync(TimeSpan.FromSeconds(5));
+
+            // The banner's ad leads nowhere: the tap launches nothing and is still raised.
+            var launched = Windows.System.Launcher.LaunchedUris.Count;
+            show = AdvertisingManager.ShowAd("banner-unit", AdType.Banner).AsTask();
+            await Items(await Shown<BannerAdControl>()).First(i => i.Ad != null).ClickAdAsync();
+            Assert.Equal("banner-unit", clicked.UnitId);
+            Assert.Equal(launched, Windows.System.Launcher.LaunchedUris.Count);
+            AdvertisingManager.CloseAd("banner-unit");
             await show.WaitAsync(TimeSpan.FromSeconds(5));
         }
         finally

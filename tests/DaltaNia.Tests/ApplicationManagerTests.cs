@@ -32,6 +32,12 @@ public sealed class ApplicationManagerTests
         await _fixture.InitializeAsync();
         Assert.True(ApplicationManager.SetupCompletedSuccessfully);
         Assert.Equal(ServerFixture.AppId, ApplicationManager.AppId);
+        // A fault of the app's own code on its UI thread is not hidden by the library.
+        Assert.Throws<InvalidOperationException>(() => Application.Start(_ =>
+        {
+            Application.Current.Exit();
+            throw new InvalidOperationException("the app's own fault");
+        }));
         Assert.False(string.IsNullOrEmpty(ApplicationManager.AccessToken?.Token));
         var session = ApplicationManager.AccessToken.SessionId;
         Assert.True(await Wait.Until(() => _fixture.Reported("installs/report", session).Count > 0));

@@ -115,7 +115,7 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public void Preload_WebSlotThatFailsToRender_IsReloadedTwiceThenDropped() => UiThread.Run(async () =>
+    public void Preload_WebSlotThatFailsToRender_IsReloadedTwiceThenDropped_AnEvictedOrClearedOneFails() => UiThread.Run(async () =>
     {
         await _fixture.InitializeAsync();
         const string unitId = "web-unit";
@@ -139,5 +139,22 @@ public sealed class CoreTests
         bridge.MgExchange("googleAdSlot", notRendered);
         Assert.False((await tcs.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
         Assert.False(AdPreloader.TryConsumeContext(unitId, out _));
+
+        // Six preloads whose pages have not rendered yet: the sixth evicts the first, then a clear drops the rest.
+        var sources = new List<TaskCompletionSource<ApiResult>>();
+        for (var i = 0; i < 6; i++)
+        {
+            var source = new TaskCompletionSource<ApiResult>();
+            sources.Add(source);
+            AdPreloader.Preload(unitId, AdFormat.Interstitial, "web", source, false);
+            Assert.True(await Wait.Until(() => contexts.TryGetValue(unitId, out var list) && list.Any(c => c.Tcs == source)));
+        }
+        Assert.False((await sources[0].Task.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+        Assert.DoesNotContain(sources.Skip(1), s => s.Task.IsCompleted);
+        AdPreloader.ClearPreloadContexts(unitId);
+        foreach (var source in sources.Skip(1))
+        {
+            Assert.False((await source.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReturnValue);
+        }
     });
 }

@@ -68,5 +68,11 @@ public sealed class H5AndBridgeTests
         var oneArgument = await Task.Run(() => bridge.MgExchange("ping"));
         Assert.Equal("done:ping:", oneArgument);
         Assert.Equal(new[] { ("method", "param"), ("ping", "") }, seen);
+
+        // A page's call that arrives on the UI thread returns too.
+        string onUiThread = null;
+        var ui = Task.Run(() => UiThread.Run(() => { onUiThread = bridge.MgExchange("ui", "x"); return Task.CompletedTask; }));
+        Assert.True(ui.Wait(TimeSpan.FromSeconds(5)), "MgExchange did not return on the UI thread");
+        Assert.Equal("done:ui:x", onUiThread);
     }
 }

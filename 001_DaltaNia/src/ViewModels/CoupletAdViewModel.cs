@@ -222,8 +222,9 @@ namespace DaltaNia.ViewModels
         }
 
         /// <summary>
-        /// Does nothing while LeftAdList holds no item at LeftSelectedIndex. The popup query carries the device id, the access token's session and token,
-        /// the app id, the unit id and the ad's resource and material ids.
+        /// Does nothing while LeftAdList holds no item at LeftSelectedIndex. The popup query
+        /// carries the device id, the access token's session and token, the app id, the unit id and
+        /// the ad's resource and material ids.
         /// </summary>
         public void ShowLeftFeedback()
         {

@@ -354,7 +354,7 @@ namespace DaltaNia.ViewModels
 
             // Preferred path: a context already prepared by an earlier preload is shown without
             // any network wait.
-            if (!AdPreloader.TryConsumeContext(AdUnitId, out var res))
+            if (!AdPreloader.TryConsumeContext(AdUnitId, out var preloadContext))
             {
                 // 预请求广告
                 if (PreloadRequired)
@@ -372,8 +372,7 @@ namespace DaltaNia.ViewModels
 
                 // The last argument is !PreloadRequired, which is always true on this path because
                 // the required case returned above.
-                var task = AdvertisingManager2.PreloadAd(AdUnitId, AdFormat.Interstitial, MediaType, !PreloadRequired);
-                var res1 = await task;
+                var preloadResult = await AdvertisingManager2.PreloadAd(AdUnitId, AdFormat.Interstitial, MediaType, !PreloadRequired);
                 // The view closed during the request, so the context just prepared is released and
                 // not shown.
                 if (_closed)
@@ -383,7 +382,7 @@ namespace DaltaNia.ViewModels
                 }
 
                 //预请求失败，本地缓存、网络都没有请求到，那么直接关闭界面
-                if (!res1.ReturnValue)
+                if (!preloadResult.ReturnValue)
                 {
                     Close(false);
                     return;
@@ -391,14 +390,14 @@ namespace DaltaNia.ViewModels
 
                 // The preload reported success, so the context should now be ready to consume; if
                 // it is not, the view fails.
-                if (!AdPreloader.TryConsumeContext(AdUnitId, out res))
+                if (!AdPreloader.TryConsumeContext(AdUnitId, out preloadContext))
                 {
                     Close(false);
                     return;
                 }
             }
 
-            var advertisements = res.Advertisemnts;
+            var advertisements = preloadContext.Advertisemnts;
             if (advertisements == null)
             {
                 Close(false);
@@ -433,7 +432,7 @@ namespace DaltaNia.ViewModels
             {
                 // A web sub-context keyed by the unit id plus "_0" that is ready supplies an
                 // already loaded WebView2; otherwise the page loads from its URL.
-                if (res.SubContexts.TryGetValue(AdUnitId + "_0", out var subContext) && subContext.IsReady)
+                if (preloadContext.SubContexts.TryGetValue(AdUnitId + "_0", out var subContext) && subContext.IsReady)
                 {
                     ShowPreloadWebAd(advertisement, media.Web, subContext.WebView);
                 }
@@ -469,8 +468,7 @@ namespace DaltaNia.ViewModels
 
             try
             {
-                var task = AdvertisingManager2.PreloadAd(AdUnitId, AdFormat.Interstitial, MediaType, !PreloadRequired);
-                var res = await task;
+                var preloadResult = await AdvertisingManager2.PreloadAd(AdUnitId, AdFormat.Interstitial, MediaType, !PreloadRequired);
 
                 if (_closed)
                 {
@@ -479,7 +477,7 @@ namespace DaltaNia.ViewModels
                 }
 
                 //预请求失败，本地缓存、网络都没有请求到，则禁用预加载
-                if (!res.ReturnValue)
+                if (!preloadResult.ReturnValue)
                 {
                     // With nothing to rotate to, rotation stops and the current ad stays up until
                     // the view is closed.

@@ -934,8 +934,7 @@ namespace DaltaNia.ViewModels
             // starting a countdown.
             if (item?.MediaSource != null)
             {
-                var source = item.MediaSource;
-                source.OpenOperationCompleted -= Media_OpenOperationCompleted;
+                item.MediaSource.OpenOperationCompleted -= Media_OpenOperationCompleted;
             }
 
             item?.Cleanup();

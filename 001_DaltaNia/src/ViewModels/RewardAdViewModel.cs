@@ -475,9 +475,9 @@ namespace DaltaNia.ViewModels
             DispatcherHelper.SafeInvoke(() =>
             {
                 IsMuteVisible = true;
-                var dispatcher = CoreWindow.GetForCurrentThread();
-                dispatcher.Activated += OnWindowActivated;
-                dispatcher.VisibilityChanged += OnVisibilityChanged;
+                var window = CoreWindow.GetForCurrentThread();
+                window.Activated += OnWindowActivated;
+                window.VisibilityChanged += OnVisibilityChanged;
             });
         }
 
@@ -653,9 +653,9 @@ namespace DaltaNia.ViewModels
             _closed = true;
             DispatcherHelper.SafeInvoke(() =>
             {
-                var dispatcher = CoreWindow.GetForCurrentThread();
-                dispatcher.Activated -= OnWindowActivated;
-                dispatcher.VisibilityChanged -= OnVisibilityChanged;
+                var window = CoreWindow.GetForCurrentThread();
+                window.Activated -= OnWindowActivated;
+                window.VisibilityChanged -= OnVisibilityChanged;
             });
             // Captured before ClearAdList empties the list, so the ad's reward, resource and
             // material ids stay available for the result and the callback.
@@ -925,9 +925,9 @@ namespace DaltaNia.ViewModels
         {
             DispatcherHelper.SafeInvoke(() =>
             {
-                var dispatcher = CoreWindow.GetForCurrentThread();
-                dispatcher.Activated -= OnWindowActivated;
-                dispatcher.VisibilityChanged -= OnVisibilityChanged;
+                var window = CoreWindow.GetForCurrentThread();
+                window.Activated -= OnWindowActivated;
+                window.VisibilityChanged -= OnVisibilityChanged;
             });
             _stopCountDownTimer();
 

@@ -525,18 +525,18 @@ namespace DaltaNia.ViewModels
             switch (command)
             {
                 case "CMPConsentDecline":
-                    if (JsonParseHelper.Deserialize(payload, out CMPConsentDecline result))
+                    if (JsonParseHelper.Deserialize(payload, out CMPConsentDecline decline))
                     {
-                        await new MInitialization().ReportCmpConsentDeclineAsync(result);
+                        await new MInitialization().ReportCmpConsentDeclineAsync(decline);
                         ApplicationManager2.DeclineConstent(payload);
                     }
                     break;
                 case "CMPConsentAccept":
-                    if (JsonParseHelper.Deserialize(payload, out CMPConsentAccept result2))
+                    if (JsonParseHelper.Deserialize(payload, out CMPConsentAccept accept))
                     {
                         string permissions;
-                        JsonParseHelper.Serialize(result2.ConsentPermissions, out permissions);
-                        await new MInitialization().ReportCmpConsentAcceptAsync(result2);
+                        JsonParseHelper.Serialize(accept.ConsentPermissions, out permissions);
+                        await new MInitialization().ReportCmpConsentAcceptAsync(accept);
                         ApplicationManager2.AcceptConsent(payload);
                     }
                     break;

@@ -262,7 +262,7 @@ namespace DaltaNia.ViewModels
             IsProviderVisible = false;
             ClearAdList();
             var url = media.Url;
-            var Url = string.IsNullOrEmpty(url) ? new Uri("about:blank") : new Uri(url);
+            var uri = string.IsNullOrEmpty(url) ? new Uri("about:blank") : new Uri(url);
             // The reward and consent handlers on the item are how page commands reach
             // _rewardAdCommandHandler and _cmpHandler.
             var item = new AdvertisementDisplayItem()
@@ -270,7 +270,7 @@ namespace DaltaNia.ViewModels
                 AdUnitId = AdUnitId,
                 AdType = AdFormat.Reward,
                 Ad = advertisement,
-                Url = Url,
+                Url = uri,
                 ClickHandler = _clickHandler,
                 InAppWebViewHandler = _inAppWebViewHandler,
                 RewardedAdCommandHandler = _rewardAdCommandHandler,

@@ -829,8 +829,7 @@ namespace DaltaNia.ViewModels
         {
             if(item?.MediaSource != null)
             {
-                var mediaSource = item.MediaSource;
-                mediaSource.OpenOperationCompleted -= Media_OpenOperationCompleted;
+                item.MediaSource.OpenOperationCompleted -= Media_OpenOperationCompleted;
             }
             item?.Cleanup();
         }

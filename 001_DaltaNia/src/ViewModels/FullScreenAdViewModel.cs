@@ -866,7 +866,7 @@ namespace DaltaNia.ViewModels
                 case "CMPConsentAccept":
                     if (JsonParseHelper.Deserialize(jsonString, out CMPConsentAccept dataAccept))
                     {
-                        JsonParseHelper.Serialize(dataAccept.ConsentPermissions, out var temp);
+                        JsonParseHelper.Serialize(dataAccept.ConsentPermissions, out var permissions);
                         MInitialization mInitialization = new MInitialization();
                         await mInitialization.ReportCmpConsentAcceptAsync(dataAccept);
                         ApplicationManager2.AcceptConsent(jsonString);

@@ -126,8 +126,8 @@ namespace DaltaNia.Controls.Advertising
                 return;
             // Resizes both the popup and LayoutRoot so the overlay keeps covering the whole
             // window.
-            _popup.Width = LayoutRoot.Width = _popup.Width = e.Size.Width;
-            _popup.Height = LayoutRoot.Height = _popup.Height = e.Size.Height;
+            _popup.Width = LayoutRoot.Width = e.Size.Width;
+            _popup.Height = LayoutRoot.Height = e.Size.Height;
         }
 
         public FullScreenAdViewModel Vm { get; set; }

@@ -477,7 +477,7 @@ namespace DaltaNia.ViewModels
             {
                 return;
             }
-            var sizeItem = new AdvertisementDisplayItem
+            var item = new AdvertisementDisplayItem
             {
                 AdUnitId = AdUnitId,
                 AdType = AdFormat.Couplet,
@@ -491,7 +491,7 @@ namespace DaltaNia.ViewModels
             // is selected before the older items are pruned.
             if (left)
             {
-                LeftAdList.Add(sizeItem);
+                LeftAdList.Add(item);
                 if (LeftSelectedIndex == LeftAdList.Count - 1)
                 {
                     LeftSelectedIndex = 0;
@@ -500,11 +500,11 @@ namespace DaltaNia.ViewModels
                 {
                     ++LeftSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, true);
+                _tryRemoveOutdatedItem(item, true);
             }
             else
             {
-                RightAdList.Add(sizeItem);
+                RightAdList.Add(item);
                 if (RightSelectedIndex == RightAdList.Count - 1)
                 {
                     RightSelectedIndex = 0;
@@ -513,18 +513,18 @@ namespace DaltaNia.ViewModels
                 {
                     ++RightSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, false);
+                _tryRemoveOutdatedItem(item, false);
             }
 
             // The show is reported only after the item is in the list. ConfigureAwait(false) lets
             // the rest of the method run off the UI thread.
-            await sizeItem.ReportShowAd().ConfigureAwait(false);
+            await item.ReportShowAd().ConfigureAwait(false);
         }
 
         private void ShowWebAd(Advertisement advertisement, WebMedia media, bool left)
         {
             var url = media.Url;
-            var sizeItem = new AdvertisementDisplayItem
+            var item = new AdvertisementDisplayItem
             {
                 AdUnitId = AdUnitId,
                 AdType = AdFormat.Couplet,
@@ -536,7 +536,7 @@ namespace DaltaNia.ViewModels
             };
             if (left)
             {
-                LeftAdList.Add(sizeItem);
+                LeftAdList.Add(item);
                 if (LeftSelectedIndex == LeftAdList.Count - 1)
                 {
                     LeftSelectedIndex = 0;
@@ -545,11 +545,11 @@ namespace DaltaNia.ViewModels
                 {
                     ++LeftSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, true);
+                _tryRemoveOutdatedItem(item, true);
             }
             else
             {
-                RightAdList.Add(sizeItem);
+                RightAdList.Add(item);
                 if (RightSelectedIndex == RightAdList.Count - 1)
                 {
                     RightSelectedIndex = 0;
@@ -558,7 +558,7 @@ namespace DaltaNia.ViewModels
                 {
                     ++RightSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, false);
+                _tryRemoveOutdatedItem(item, false);
             }
         }
 
@@ -568,7 +568,7 @@ namespace DaltaNia.ViewModels
         /// </summary>
         private void ShowPreloadWebAd(Advertisement advertisement, WebMedia media, WebView2 wb, bool left)
         {
-            var sizeItem = new AdvertisementDisplayItem
+            var item = new AdvertisementDisplayItem
             {
                 AdUnitId = AdUnitId,
                 Ad = advertisement,
@@ -579,7 +579,7 @@ namespace DaltaNia.ViewModels
             };
             if (left)
             {
-                LeftAdList.Add(sizeItem);
+                LeftAdList.Add(item);
                 if (LeftSelectedIndex == LeftAdList.Count - 1)
                 {
                     LeftSelectedIndex = 0;
@@ -588,11 +588,11 @@ namespace DaltaNia.ViewModels
                 {
                     ++LeftSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, true);
+                _tryRemoveOutdatedItem(item, true);
             }
             else
             {
-                RightAdList.Add(sizeItem);
+                RightAdList.Add(item);
                 if (RightSelectedIndex == RightAdList.Count - 1)
                 {
                     RightSelectedIndex = 0;
@@ -601,7 +601,7 @@ namespace DaltaNia.ViewModels
                 {
                     ++RightSelectedIndex;
                 }
-                _tryRemoveOutdatedItem(sizeItem, false);
+                _tryRemoveOutdatedItem(item, false);
             }
         }
 

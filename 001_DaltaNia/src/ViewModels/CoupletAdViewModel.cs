@@ -384,7 +384,7 @@ namespace DaltaNia.ViewModels
             if (LeftEnable)
             {
                 var adv = adList[0];
-                var uniqueKey = $"{AdUnitId}_{0}";
+                var uniqueKey = $"{AdUnitId}_0";
                 AddNewAd(uniqueKey, adv, true, context);
             }
 
@@ -393,7 +393,7 @@ namespace DaltaNia.ViewModels
                 // The right side gets the second ad whenever two or more came back. With one ad,
                 // both sides show adList[0].
                 var adv = adList.Count >= 2 ? adList[1] : adList[0];
-                var uniqueKey = $"{AdUnitId}_{1}";
+                var uniqueKey = $"{AdUnitId}_1";
                 AddNewAd(uniqueKey, adv, false, context);
             }
             // Starts the next preload without waiting for it, so the next tick usually finds a

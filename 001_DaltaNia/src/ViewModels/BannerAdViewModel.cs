@@ -665,7 +665,7 @@ namespace DaltaNia.ViewModels
                     // Reports the decline to the backend first, then records it locally from the
                     // raw payload.
                     MInitialization mInitialization = new MInitialization();
-                    var responseDecline = await mInitialization.ReportCmpConsentDeclineAsync(cmpDecline);
+                    await mInitialization.ReportCmpConsentDeclineAsync(cmpDecline);
 
 
                     ApplicationManager2.DeclineConstent(commandValue);
@@ -681,7 +681,7 @@ namespace DaltaNia.ViewModels
                     string values;
                     JsonParseHelper.Serialize(cmpAccept.ConsentPermissions, out values);
                     MInitialization mAccepptInitialization = new MInitialization();
-                    var responseAccept = await mAccepptInitialization.ReportCmpConsentAcceptAsync(cmpAccept);
+                    await mAccepptInitialization.ReportCmpConsentAcceptAsync(cmpAccept);
 
                     ApplicationManager2.AcceptConsent(commandValue);
                     break;

@@ -94,27 +94,27 @@ namespace DaltaNia.ViewModels
 
         internal async void OnWebViewControlLoaded(object sender, RoutedEventArgs e)
         {
-            if (sender is WebView2 kWebView2)
+            if (sender is WebView2 webView)
             {
                 // CoreWebView2 is null until this await finishes, so every setting and handler
                 // below must come after it.
-                await kWebView2.EnsureCoreWebView2Async();
+                await webView.EnsureCoreWebView2Async();
 
-                kWebView2.CoreWebView2.Settings.IsPinchZoomEnabled = false;
-                kWebView2.CoreWebView2.Settings.IsSwipeNavigationEnabled = false;
-                kWebView2.CoreWebView2.Settings.IsZoomControlEnabled = false;
-                kWebView2.CoreWebView2.Settings.IsStatusBarEnabled = false;
+                webView.CoreWebView2.Settings.IsPinchZoomEnabled = false;
+                webView.CoreWebView2.Settings.IsSwipeNavigationEnabled = false;
+                webView.CoreWebView2.Settings.IsZoomControlEnabled = false;
+                webView.CoreWebView2.Settings.IsStatusBarEnabled = false;
 
-                kWebView2.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
-                kWebView2.CoreWebView2.Navigate(Url);
+                webView.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
+                webView.CoreWebView2.Navigate(Url);
 
                 _bridge = new AdHostBridge();
                 _bridge.MessageExchange += OnBridgeMessageExchange;
                 var adapter = new DispatchAdapter();
                 // Page script reaches the bridge as the host object MGADSDK, wrapped by
                 // DispatchAdapter; the bridge's MessageExchange events carry the page's messages.
-                kWebView2.CoreWebView2.AddHostObjectToScript("MGADSDK",
-                                                             adapter.WrapObject(_bridge, adapter));
+                webView.CoreWebView2.AddHostObjectToScript("MGADSDK",
+                                                           adapter.WrapObject(_bridge, adapter));
 
                 // Sets the first size now and again on each window resize, until the page resizes
                 // itself.
@@ -206,7 +206,7 @@ namespace DaltaNia.ViewModels
 
         internal void OnWebViewControlUnloaded(object sender, RoutedEventArgs e)
         {
-            if (sender is not WebView2 kWebView2)
+            if (sender is not WebView2 webView)
             {
                 return;
             }
@@ -216,8 +216,8 @@ namespace DaltaNia.ViewModels
             // control leaves before the Loaded handler has finished.
             if (_bridge != null)
                 _bridge.MessageExchange -= OnBridgeMessageExchange;
-            if (kWebView2.CoreWebView2 != null)
-                kWebView2.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
+            if (webView.CoreWebView2 != null)
+                webView.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
             Window.Current.SizeChanged -= Current_SizeChanged;
         }
 

@@ -387,7 +387,6 @@ namespace DaltaNia.ViewModels
                     // 1280-wide window gives 1280 by 50.
                     var bounds = Window.Current.Bounds;
                     var width = bounds.Width;
-                    var height = bounds.Height;
                     WebviewHeight = 50;
                     WebviewWidth = width;
                     WebviewVerticalAlignment = VerticalAlignment.Top;

@@ -171,7 +171,7 @@ namespace DaltaNia.ViewModels
                 case "CMPConsentAccept":
                     if (!JsonParseHelper.Deserialize(payload, out CMPConsentAccept acceptData))
                         break;
-                    JsonParseHelper.Serialize(acceptData.ConsentPermissions, out string di);
+                    JsonParseHelper.Serialize(acceptData.ConsentPermissions, out string permissionsJson);
                     await new MInitialization().ReportCmpConsentAcceptAsync(acceptData);
                     ApplicationManager2.AcceptConsent(payload);
                     _closeHandler?.Invoke();

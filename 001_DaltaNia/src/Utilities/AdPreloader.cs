@@ -63,7 +63,7 @@ namespace DaltaNia.Utilities
             var version = GetCleanupVersion(adUnitId);
             var mg = new AdApi();
             // The Couplet format asks for two ads and every other format asks for one.
-            var msqReturn = await mg.GetAdAsync(adUnitId, mediaType, adType == AdFormat.Couplet ? 2 : 1);
+            var svrRet = await mg.GetAdAsync(adUnitId, mediaType, adType == AdFormat.Couplet ? 2 : 1);
             // If ClearPreloadContexts ran during the await, the fetched ads are discarded and the
             // caller gets the error result, so no stale context is registered.
             if (version != GetCleanupVersion(adUnitId))
@@ -73,7 +73,7 @@ namespace DaltaNia.Utilities
             }
             // A null Tag, a Tag that is not a list of Advertisement, and an empty list all end the
             // preload with the same error result.
-            var data = msqReturn.Tag as List<Advertisement>;
+            var data = svrRet.Tag as List<Advertisement>;
             if (data == null)
             {
                 tcs?.TrySetResult(ErrorHandler.MakeErrorResult(0xFFFFFF));

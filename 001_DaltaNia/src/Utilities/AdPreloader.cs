@@ -96,7 +96,7 @@ namespace DaltaNia.Utilities
             // The context is registered before any media loads, so it can be consumed, evicted or
             // cleared while downloads and web views are still pending.
             AddPreloadContext(adUnitId, context);
-            var format = Path.Combine(adType.ToString(), adUnitId);
+            var cachePath = Path.Combine(adType.ToString(), adUnitId);
             for (var i = 0; i < data.Count; i++)
             {
                 // The sub-context key is the unit ID plus the ad's index, such as "u1_0" and
@@ -112,7 +112,7 @@ namespace DaltaNia.Utilities
                     var path = mediaContent.Image.Url;
                     // The download is awaited inside the loop, so image and video ads are cached
                     // one at a time in index order.
-                    await ImageCache.Instance.GetFromCacheAsync(new Uri(path), format);
+                    await ImageCache.Instance.GetFromCacheAsync(new Uri(path), cachePath);
 
                     context.SubContexts.Add(uniqueKey, new AdSubContext { IsReady = true });
                     // The first cached image or video completes tcs with success; TrySetResult
@@ -176,7 +176,7 @@ namespace DaltaNia.Utilities
                 {
                     // Video
                     var path = mediaContent.Video.Url;
-                    await FileCache.Instance.GetFromCacheAsync(new System.Uri(path), format);
+                    await FileCache.Instance.GetFromCacheAsync(new System.Uri(path), cachePath);
 
                     context.SubContexts.Add(uniqueKey, new AdSubContext { IsReady = true });
                     tcs?.TrySetResult(new ApiResult { });

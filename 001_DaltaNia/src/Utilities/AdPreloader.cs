@@ -575,14 +575,12 @@ namespace DaltaNia.Utilities
                 };
 
                 // The exchanger's return value goes back to the page as the result of its call.
-                var result = exchanger.MgExchange(method, param);
-                e.Result = result;
+                e.Result = exchanger.MgExchange(method, param);
 
                 // Local helper, so every branch detaches this particular bridge from the handler.
                 void RemoveBridge()
                 {
-                    var originBridge = bridge;
-                    originBridge.MessageExchange -= OnBridgeMessageExchange;
+                    bridge.MessageExchange -= OnBridgeMessageExchange;
                 }
             }
             finally

@@ -158,56 +158,56 @@ namespace DaltaNia.Utilities
         /// </summary>
         public static bool ForceCloseAdControl(string unitId)
         {
-            AdControltem ucontrol;
-            if (!adControls.TryGetValue(unitId, out ucontrol))
+            AdControltem adControl;
+            if (!adControls.TryGetValue(unitId, out adControl))
             {
                 return false;
             }
 
-            switch (ucontrol.AdType)
+            switch (adControl.AdType)
             {
                 case AdFormat.FullScreen:
                     {
                         // Because of as and ?., a control whose type does not match AdType gets no
                         // Close call, but true is still returned.
-                        var fullScreenAdControl = ucontrol.AdControl as FullScreenAdControl;
+                        var fullScreenAdControl = adControl.AdControl as FullScreenAdControl;
                         fullScreenAdControl?.Close();
                     }
                     break;
                 case AdFormat.Interstitial:
                     {
-                        var interstitialAdControl = ucontrol.AdControl as InterstitialAdControl;
+                        var interstitialAdControl = adControl.AdControl as InterstitialAdControl;
                         interstitialAdControl?.Close();
                     }
                     break;
                 case AdFormat.Banner:
                     {
-                        var bannerAdControl = ucontrol.AdControl as BannerAdControl;
+                        var bannerAdControl = adControl.AdControl as BannerAdControl;
                         bannerAdControl?.Close();
                     }
                     break;
                 case AdFormat.Couplet:
                     {
-                        var coupletAdControl = ucontrol.AdControl as CoupletAdControl;
+                        var coupletAdControl = adControl.AdControl as CoupletAdControl;
                         coupletAdControl?.Close();
                     }
                     break;
                 case AdFormat.Reward:
                     {
-                        var rewardAdControl = ucontrol.AdControl as RewardAdControl;
+                        var rewardAdControl = adControl.AdControl as RewardAdControl;
                         rewardAdControl?.Close();
                     }
                     break;
                 case AdFormat.Custom:
                     {
-                        var customAdControl = ucontrol.AdControl as CustomAdControl;
+                        var customAdControl = adControl.AdControl as CustomAdControl;
                         customAdControl?.Close();
                     }
                     break;
                 default:
                     // Reachable only for an entry whose format is outside the six handled.
                     // CreateAdControl never stores such an entry.
-                    throw new NotSupportedException($"Ad type {ucontrol.AdType} is not supported.");
+                    throw new NotSupportedException($"Ad type {adControl.AdType} is not supported.");
             }
 
             return true;

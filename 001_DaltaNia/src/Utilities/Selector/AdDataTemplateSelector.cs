@@ -16,10 +16,10 @@ namespace DaltaNia.Utilities.Selector
             // the three kinds, gets ImageAdTemplate, and media with both Image and Web gets
             // ImageAdTemplate too.
             var displayItem = (AdvertisementDisplayItem)item;
-            var ad = displayItem.Ad?.Media;
-            if (ad?.Image != null)
+            var media = displayItem.Ad?.Media;
+            if (media?.Image != null)
                 return ImageAdTemplate;
-            if (ad?.Web != null)
+            if (media?.Web != null)
             {
                 // 如果项有预加载的WebView2实例，使用预加载的模板
                 if (displayItem.WebView2Instance != null)
@@ -27,7 +27,7 @@ namespace DaltaNia.Utilities.Selector
                     
                 return WebAdTemplate;
             }
-            if (ad?.Video != null)
+            if (media?.Video != null)
                 return VideoAdTemplate;
             return ImageAdTemplate;
         }

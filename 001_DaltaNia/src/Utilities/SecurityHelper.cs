@@ -35,8 +35,7 @@ namespace DaltaNia.Utilities
             var buffHash = objHash.GetValueAndReset();
             // Hex gives two characters per byte, so the result is always 32 characters long,
             // unlike the Base64 form from Md5Hash.
-            var strHash = CryptographicBuffer.EncodeToHexString(buffHash);
-            return strHash;
+            return CryptographicBuffer.EncodeToHexString(buffHash);
         }
     }
 }

@@ -53,8 +53,7 @@ namespace DaltaNia.Utilities
 
             scriptString += ");";
 
-            var result = await webView2.ExecuteScriptAsync(scriptString);
-            return result;
+            return await webView2.ExecuteScriptAsync(scriptString);
         }
 
         public static WebView2 GetWebView2(DependencyObject obj)

@@ -62,9 +62,9 @@ internal sealed class ApplicationManager2
             // A failed result is returned unchanged, with no token stored and no timer started.
             if (svrRet.ReturnValue)
             {
-                if (svrRet.Tag is Models.AccessToken someObject)
+                if (svrRet.Tag is Models.AccessToken accessToken)
                 {
-                    AccessToken = someObject;
+                    AccessToken = accessToken;
                 }
 
                 // The token is stored before these two calls because both return at once while
@@ -211,9 +211,9 @@ internal sealed class ApplicationManager2
                 // the old token stays.
                 if (svrRet.ReturnValue)
                 {
-                    if (svrRet.Tag is Models.AccessToken someObject)
+                    if (svrRet.Tag is Models.AccessToken accessToken)
                     {
-                        AccessToken = someObject;
+                        AccessToken = accessToken;
                     }
                 }
 

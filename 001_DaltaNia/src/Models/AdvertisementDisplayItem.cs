@@ -284,8 +284,8 @@ namespace DaltaNia.Models
         {
             if (args.IsSuccess && sender.Source == this.Url)
             {
-                string method = @"document.body.style.overflow = 'hidden';";
-                await sender.ExecuteScriptAsync(method);
+                string script = @"document.body.style.overflow = 'hidden';";
+                await sender.ExecuteScriptAsync(script);
 
                 await this.ReportShowAd().ConfigureAwait(false);
             }

@@ -215,7 +215,6 @@ namespace DaltaNia.Models
         {
             if (!string.IsNullOrEmpty(this.AdUnitId) && this.Ad != null)
             {
-                string extraData = this.Ad.RewardId ?? string.Empty;
                 await new AdApi().FeedbackAsync(this.AdUnitId, this.Ad.ResourceId, this.Ad.MaterialId, "");
             }
         }

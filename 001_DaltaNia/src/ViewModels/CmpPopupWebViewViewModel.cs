@@ -144,8 +144,7 @@ namespace DaltaNia.ViewModels
             try
             {
                 var exchanger = new MgExchanger { CmpAction = _cmpHandler };
-                var result = exchanger.MgExchange(jsMethod, jsMessage);
-                e.Result = result;
+                e.Result = exchanger.MgExchange(jsMethod, jsMessage);
             }
             finally
             {

@@ -238,8 +238,7 @@ namespace DaltaNia.ViewModels
                 // A new MgExchanger per message routes CMP commands to CmpAction; its return value
                 // becomes the result that script receives.
                 var parser = new MgExchanger { CmpAction = CmpAction };
-                var result = parser.MgExchange(method, param);
-                e.Result = result;
+                e.Result = parser.MgExchange(method, param);
             }
             finally
             {

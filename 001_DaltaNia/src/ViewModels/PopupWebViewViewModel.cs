@@ -95,8 +95,7 @@ namespace DaltaNia.ViewModels
             try
             {
                 var exchanger = new MgExchanger { FeedbackAction = FeedbackAction };
-                var result = exchanger.MgExchange(jsMethod, jsMessage);
-                e.Result = result;
+                e.Result = exchanger.MgExchange(jsMethod, jsMessage);
             }
             finally
             {
